@@ -1,4 +1,5 @@
 using RalriNor.Core.Model;
+using RalriNor.Core.Crypto;
 
 namespace RalriNor.Core.Import;
 

@@ -231,7 +231,7 @@ public static class AppState
         // means Locked; otherwise the wizard is shown.
         Status = MasterRotatedLocked ? AppStatus.NeedReauth
             : (HasUserFile() || AccountStore.Current.Created) ? AppStatus.Locked
-            : AppStatus.Wizard;
+            : AppStatus.NeedSetup;
     }
 
     /// <summary>切换账户之后（目录变了），把内存里的一切重新读一遍</summary>
@@ -1881,7 +1881,7 @@ public static class AppState
         Vault = VaultModel.Empty();
         // This uses the same status order as loading: re-login gate, then Locked, then Wizard.
         Status = MasterRotatedLocked ? AppStatus.NeedReauth
-            : (HasUserFile() || AccountStore.Current.Created) ? AppStatus.Locked : AppStatus.Wizard;
+            : (HasUserFile() || AccountStore.Current.Created) ? AppStatus.Locked : AppStatus.NeedSetup;
         Notifier.Raise();
     }
 

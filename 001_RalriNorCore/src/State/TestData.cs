@@ -115,7 +115,7 @@ public static class TestData
             Id = id,
             ParentId = parent,
             Title = title,
-            Kind = parent == null ? ItemKind.Platform : ItemKind.Account,
+            Kind = ItemKind.ENTRY,
             Deleted = deleted,
             DeletedAt = deleted ? now : 0,
             SortKey = items.Count + 1,

@@ -1,0 +1,48 @@
+using RalriNor.Core.State;
+using RalriNor.Core.Storage;
+using Xunit;
+
+// AppState is one static state per process, as in the program: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalriNor.Core.Tests;
+
+/// <summary>
+/// A computer for the tests: its own base data folder (RALRINOR_DATA_DIR), booted as the program boots.
+/// Using another folder is using another computer, with its own device key.
+/// </summary>
+public static class Env
+{
+    public const string Master = "Correct-Horse-42";
+
+    public static string NewDevice()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "ralrinor-tests", Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        Use(dir);
+        return dir;
+    }
+
+    /// <summary>Starts the program afresh on the computer whose base folder is <paramref name="dir"/>.</summary>
+    public static void Use(string dir)
+    {
+        Settle();
+        Environment.SetEnvironmentVariable(DataPaths.EnvVar, dir);
+        DataPaths.SetAccount(null);
+        AppState.ReloadForDir();
+        AppState.Boot();
+    }
+
+    /// <summary>A new computer with a registered, unlocked account.</summary>
+    public static RegisterResult NewAccount(string name = "测试账户")
+    {
+        NewDevice();
+        var r = AppState.RegisterUser(name, Master);
+        Assert.True(r.Ok, r.Error);
+        AppState.FinishSetupFlow();
+        return r;
+    }
+
+    /// <summary>Vault writes run in the background; give them time to land before reading files.</summary>
+    public static void Settle() => Thread.Sleep(300);
+}
