@@ -1,5 +1,6 @@
 using RalriNor.Core.State;
 using RalriNor.Core.Storage;
+using RalriNor.Core.Sync;
 using Xunit;
 
 // AppState is one static state per process, as in the program: tests run one at a time.
@@ -27,10 +28,16 @@ public static class Env
     public static void Use(string dir)
     {
         Settle();
-        Environment.SetEnvironmentVariable(DataPaths.EnvVar, dir);
-        DataPaths.SetAccount(null);
-        AppState.ReloadForDir();
-        AppState.Boot();
+        // Like an account switch, a change of computer waits for a running sync round.
+        SyncManager.BeginAccountSwitch();
+        try
+        {
+            Environment.SetEnvironmentVariable(DataPaths.EnvVar, dir);
+            DataPaths.SetAccount(null);
+            AppState.ReloadForDir();
+            AppState.Boot();
+        }
+        finally { SyncManager.EndAccountSwitch(); }
     }
 
     /// <summary>A new computer with a registered, unlocked account.</summary>

@@ -13,6 +13,7 @@ public class MultiAccountTests
         Env.NewAccount("家里");
         AppState.AddItem(null, ItemKind.ENTRY, i => { i.Title = "家里的平台"; return i; });
         var home = SettingsStore.Current.AccountCode;
+        Env.Settle();
 
         Assert.Equal("请填写账户名", AppState.CreateAccount(" ", Env.Master, null));
         Assert.Null(AppState.CreateAccount("工作", Env.Master, null));
@@ -24,7 +25,6 @@ public class MultiAccountTests
         Assert.Equal("工作", work.Name);
         Assert.Equal([work.Code], AppState.OtherAccounts().Select(a => a.Code));
 
-        Env.Settle();
         Assert.True(AppState.SwitchAccount(work.Code));
         Assert.False(AppState.SwitchAccount(work.Code));
         Assert.Equal(work.Code, DataPaths.AccountCode);

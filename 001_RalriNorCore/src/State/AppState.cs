@@ -69,6 +69,7 @@ public static class AppState
     // 两路并发会打架（最坏一路写出部分内容/失败）。每次保存都打包的是当前内存库态，
     // 串行后最后一次写入一定包含最新数据。
     private static readonly object SaveGate = new();
+    private static long _saveSeq, _savedSeq;
 
     /// <summary>本账户目录下是否已有这套身份</summary>
     public static bool HasUserFile() => Files.Exists(DataPaths.UserFile);
@@ -1898,7 +1899,9 @@ public static class AppState
         var file = VaultFileFormat.Repack(s, ItemJson.EncodeVault(Vault));
         var path = DataPaths.VaultFile;
         // 在后台写盘，写完按需通知 UI
-        _ = Task.Run(() => { lock (SaveGate) LastSaveOk = Files.WriteText(path, file); if (notifyUi) Notifier.Raise(); });
+        // Queued writes may start out of order; one older than what was written is dropped.
+        var seq = Interlocked.Increment(ref _saveSeq);
+        _ = Task.Run(() => { lock (SaveGate) { if (seq > _savedSeq) { _savedSeq = seq; LastSaveOk = Files.WriteText(path, file); } } if (notifyUi) Notifier.Raise(); });
     }
     /// <summary>
     /// 新增一个条目，由 block 填充内容。

@@ -30,6 +30,7 @@ public static class SyncManager
     private static readonly SemaphoreSlim Gate = new(1, 1);
     private static volatile bool _switchHeld;
     private static int _queued;
+    private static int _rounds;
     private static Timer? _pullTimer;
     private static Timer? _changeTimer;
 
@@ -44,14 +45,23 @@ public static class SyncManager
 
     public static bool SyncOnStartupEnabled() => SettingsStore.Current.SyncOnStartup && AnyConfigured();
 
-    /// <summary>Starts a round in the background; asked again while one waits, it is not queued twice.</summary>
-    public static void SyncNow()
+    /// <summary>
+    /// Starts a round in the background. Asked again while one waits, it is not queued twice; a
+    /// round that ends while this one waits answers it.
+    /// </summary>
+    public static void SyncNow() => Queue(Volatile.Read(ref _rounds));
+
+    private static void Queue(int roundsSeen)
     {
         if (Interlocked.Exchange(ref _queued, 1) == 1) return;
         _ = Task.Run(() =>
         {
             Gate.Wait();
-            try { Interlocked.Exchange(ref _queued, 0); RunRound(); }
+            try
+            {
+                Interlocked.Exchange(ref _queued, 0);
+                if (Volatile.Read(ref _rounds) == roundsSeen) RunRound();
+            }
             finally { Gate.Release(); }
         });
     }
@@ -69,8 +79,9 @@ public static class SyncManager
     public static void NoteLocalChange()
     {
         if (!AnyConfigured()) return;
-        _changeTimer ??= new Timer(_ => SyncNow());
-        _changeTimer.Change(1500, Timeout.Infinite);
+        var seen = Volatile.Read(ref _rounds);
+        _changeTimer?.Dispose();
+        _changeTimer = new Timer(_ => Queue(seen), null, 1500, Timeout.Infinite);
     }
 
     public static void BeginAccountSwitch()
@@ -134,6 +145,7 @@ public static class SyncManager
         }
         finally
         {
+            Interlocked.Increment(ref _rounds);
             // The next pull comes a backend's interval after the last round.
             _pullTimer ??= new Timer(_ => { if (AppState.Status == AppStatus.Unlocked && AnyConfigured()) SyncNow(); });
             _pullTimer.Change(box.PullEveryMs, Timeout.Infinite);
