@@ -101,7 +101,7 @@ namespace RalriNor.Win
                 AppState.RegisterUser("演示账户", "demo-master-1", "");
                 return;
             }
-            if (AppState.Status == AppStatus.NotSetup)
+            if (AppState.Status == AppStatus.NeedSetup)
                 AppState.Setup("演示账户", "demo-master-1");
             // Seeding needs an unlocked vault; an existing account with another master password
             // stays locked and is left untouched.

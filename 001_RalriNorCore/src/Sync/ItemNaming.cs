@@ -11,49 +11,30 @@ public static class ItemNaming
 
     public static string FileName(string idHash, long updatedAtMs) => idHash + "_" + ToBase36(updatedAtMs) + Ext;
 
-    /// <summary>拆回 (条目 id 哈希, 更新时间)；不是本格式的名字返回 null。
-    /// 只认 FileName 自己写得出的写法，所以拆出来再拼回去就是原名。</summary>
+    /// <summary>拆回 (条目 id 哈希, 更新时间)；不是 FileName 写得出的名字返回 null。</summary>
     public static (string itemId, long updatedAt)? ParseName(string name)
     {
-        if (name == null || !name.EndsWith(Ext, System.StringComparison.Ordinal)) return null;
+        if (!name.EndsWith(Ext, StringComparison.Ordinal)) return null;
         var stem = name[..^Ext.Length];
-        int cut = stem.LastIndexOf('_');
-        if (cut <= 0 || cut == stem.Length - 1) return null;
+        var cut = stem.LastIndexOf('_');
+        if (cut <= 0) return null;
         var id = stem[..cut];
-        foreach (char c in id)
-            if (!char.IsAsciiHexDigit(c)) return null;
-        var at = FromBase36(stem[(cut + 1)..]);
-        if (at == null || FileName(id, at.Value) != name) return null;
-        return (id, at.Value);
+        if (!id.All(char.IsAsciiHexDigit)) return null;
+        long at = 0;
+        foreach (var c in stem[(cut + 1)..])
+        {
+            var d = Digits36.IndexOf(c);
+            if (d < 0 || at > (long.MaxValue - d) / 36) return null;
+            at = at * 36 + d;
+        }
+        // Only the spelling FileName writes (no leading zeros, lower case) is accepted, so names round-trip.
+        return FileName(id, at) == name ? (id, at) : null;
     }
 
     private static string ToBase36(long v)
     {
-        if (v == 0) return "0";
-        // 负数前面带 '-'，按无符号的绝对值写，long.MinValue 也写得出
-        bool neg = v < 0;
-        ulong u = neg ? (ulong)(-(v + 1)) + 1 : (ulong)v;
-        var buf = new System.Text.StringBuilder();
-        while (u > 0) { buf.Insert(0, Digits36[(int)(u % 36)]); u /= 36; }
-        if (neg) buf.Insert(0, '-');
-        return buf.ToString();
-    }
-
-    private static long? FromBase36(string s)
-    {
-        bool neg = s.StartsWith('-');
-        var digits = neg ? s[1..] : s;
-        if (digits.Length == 0 || digits.Length > 13) return null;
-        ulong u = 0;
-        foreach (char c in digits)
-        {
-            int d = Digits36.IndexOf(c);
-            if (d < 0) return null;
-            if (u > (ulong.MaxValue - (ulong)d) / 36) return null;
-            u = u * 36 + (ulong)d;
-        }
-        if (!neg) return u <= long.MaxValue ? (long)u : null;
-        if (u > (ulong)long.MaxValue + 1) return null;
-        return u == (ulong)long.MaxValue + 1 ? long.MinValue : -(long)u;
+        var s = "";
+        do { s = Digits36[(int)(v % 36)] + s; v /= 36; } while (v > 0);
+        return s;
     }
 }

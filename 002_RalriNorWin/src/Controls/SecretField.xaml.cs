@@ -44,6 +44,16 @@ public sealed partial class SecretField : UserControl
     public event Action? EnterPressed;
     public event Action? SubmitPressed;
 
+    /// <summary>
+    /// Enter in either box or a press of the submit button: one subscription for callers that
+    /// treat both as submitting the field.
+    /// </summary>
+    public event Action? SubmitRequested
+    {
+        add { EnterPressed += value; SubmitPressed += value; }
+        remove { EnterPressed -= value; SubmitPressed -= value; }
+    }
+
     public bool Revealed => Mirror.Visibility == Visibility.Visible;
 
     /// <summary>

@@ -64,11 +64,11 @@ public sealed class StrengthBar : StackPanel
 
     private void Paint(string password)
     {
-        var (fraction, name, label) = PasswordStrength.Of(password, null) switch
+        var (fraction, name, label) = PasswordStrength.Of(password) switch
         {
-            Strength.Weak => (0.25, "DangerBrush", "弱"),
-            Strength.Okay => (0.5, "WarningBrush", "一般"),
-            Strength.Good => (0.75, "AccentTextFillColorPrimaryBrush", "良好"),
+            Strength.WEAK => (0.25, "DangerBrush", "弱"),
+            Strength.FAIR => (0.5, "WarningBrush", "一般"),
+            Strength.GOOD => (0.75, "AccentTextFillColorPrimaryBrush", "良好"),
             _ => (1.0, "SuccessBrush", "强"),
         };
         var brush = ThemeRes.Solid(name);

@@ -164,7 +164,7 @@ public sealed class NewItemDialog
         }
         else
         {
-            var created = AppState.AddItem(_parentId, ItemKind.Credential, i => { block(i); return i; });
+            var created = AppState.AddItem(_parentId, ItemKind.ENTRY, i => { block(i); return i; });
             // Only a new platform is marked for reveal; new accounts are not.
             if (_parentId is null) Reveal.PendingPlatformId = created.Id;
         }

@@ -173,8 +173,8 @@ internal static class TotpDialogs
             PlaceholderText = "Base32 密钥，或粘贴 otpauth:// 链接",
             Text = init?.Secret ?? "",
         };
-        var algoBox = Combo(new[] { ("SHA1", TotpAlgorithm.Sha1), ("SHA256", TotpAlgorithm.Sha256), ("SHA512", TotpAlgorithm.Sha512) },
-            init?.Algorithm ?? TotpAlgorithm.Sha1);
+        var algoBox = Combo(new[] { ("SHA1", TotpAlgorithm.SHA1), ("SHA256", TotpAlgorithm.SHA256), ("SHA512", TotpAlgorithm.SHA512) },
+            init?.Algorithm ?? TotpAlgorithm.SHA1);
         int digitsInit = init?.Digits ?? 6, periodInit = init?.Period ?? 30;
         var digitsOpts = new List<(string, int)> { ("6 位", 6), ("7 位", 7), ("8 位", 8) };
         // A stored or prefilled digit count of 9 or 10 gets its own entry. A count outside 6–10
@@ -264,7 +264,7 @@ internal static class TotpDialogs
                 cfg = new TotpConfig
                 {
                     Secret = secret,
-                    Algorithm = ValueOf(algoBox, TotpAlgorithm.Sha1),
+                    Algorithm = ValueOf(algoBox, TotpAlgorithm.SHA1),
                     Digits = ValueOf(digitsBox, 6),
                     Period = ValueOf(periodBox, 30),
                 };
@@ -288,7 +288,7 @@ internal static class TotpDialogs
 
             if (existing is null)
             {
-                AppState.AddItem(platformId, ItemKind.Totp, it =>
+                AppState.AddItem(platformId, ItemKind.ENTRY, it =>
                 {
                     it.Title = finalTitle;
                     it.Username = a;

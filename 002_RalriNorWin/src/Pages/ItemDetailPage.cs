@@ -100,14 +100,14 @@ public sealed partial class ItemDetailPage : Page, ICrumbProvider, IStateAware, 
     {
         // While sync is working, rebuilding would disturb the open dialogs; the refresh is skipped
         // and a later call picks it up.
-        if (SyncManager.Phase == SyncPhase.Working) return; // dialogs are pumping — defer
+        if (SyncManager.Phase == SyncPhase.Busy) return; // dialogs are pumping — defer
         if (_refreshQueued) return; // one rebuild per dispatcher tick, however many intents land
         _refreshQueued = true;
         // Many calls within one tick collapse to a single enqueued rebuild.
         DispatcherQueue.TryEnqueue(() =>
         {
             _refreshQueued = false;
-            if (SyncManager.Phase == SyncPhase.Working) return; // a dialog opened meanwhile — defer again
+            if (SyncManager.Phase == SyncPhase.Busy) return; // a dialog opened meanwhile — defer again
             Refresh();
         });
     }

@@ -87,7 +87,7 @@ public sealed partial class ItemEditPage : Page, ICrumbProvider
         {
             // An empty platform title is saved as "未命名", while an empty address is kept as empty.
             string t = title.Length == 0 ? "未命名" : title; string url = _url.Text.Trim();
-            if (_isNew) { AppState.AddItem(null, ItemKind.Platform, i => { i.Title = t; i.Url = url; return i; }); }
+            if (_isNew) { AppState.AddItem(null, ItemKind.ENTRY, i => { i.Title = t; i.Url = url; return i; }); }
             else { AppState.UpdateItem(_id, i => { i.Title = t; i.Url = url; return i; }); }
         }
         else

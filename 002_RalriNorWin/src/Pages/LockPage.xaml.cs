@@ -96,7 +96,7 @@ public sealed partial class LockPage : Page, IStateAware
         MainWindow.Revealed += OnWindowRevealed;
         ApplyMode();
         // While Hello is still being probed, re-check once the probe settles.
-        if (Hello.State == Hello.Availability.Unknown && _coldStart && _preferred == "biometric") WaitHelloProbeAsync();
+        if (Hello.State == Hello.Availability.Probing && _coldStart && _preferred == "biometric") WaitHelloProbeAsync();
     }
 
     protected override void OnNavigatedFrom(NavigationEventArgs e)
@@ -112,7 +112,7 @@ public sealed partial class LockPage : Page, IStateAware
     {
         // Waits at most 50 × 100 ms = 5 s for the probe to leave Unknown, then refreshes whether
         // or not it settled.
-        for (var i = 0; i < 50 && Hello.State == Hello.Availability.Unknown; i++)
+        for (var i = 0; i < 50 && Hello.State == Hello.Availability.Probing; i++)
             await Task.Delay(100);
         ApplyMode();
     }
@@ -164,7 +164,7 @@ public sealed partial class LockPage : Page, IStateAware
         {
             // Still probing is not a failure: stay on hello until the probe
             // settles, or the cold-start auto-prompt would never get its shot.
-            if (Hello.State != Hello.Availability.Unknown || !WantsHello())
+            if (Hello.State != Hello.Availability.Probing || !WantsHello())
             {
                 // The cold-start auto-prompt already explains a failure modal;
                 // no second leftover inline message underneath the band.
@@ -201,7 +201,7 @@ public sealed partial class LockPage : Page, IStateAware
         // the modal itself.
         HelloSlot.Visibility = _method == "hello" ? Visibility.Visible : Visibility.Collapsed;
         HelloCancel.Visibility = _method == "hello" ? Visibility.Visible : Visibility.Collapsed;
-        HelloSlotText.Text = Hello.State == Hello.Availability.Unknown
+        HelloSlotText.Text = Hello.State == Hello.Availability.Probing
             ? "正在检测 Windows Hello…" : "正在通过 Windows Hello 验证…";
         Highlight(HelloBox, _method == "hello");
         Highlight(PinBox, _method == "pin");

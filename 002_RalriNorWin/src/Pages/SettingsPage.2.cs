@@ -6,7 +6,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Input;
 using RalriNor.Core.Model;
-using RalriNor.Core.Security;
 using RalriNor.Core.State;
 using RalriNor.Win.Controls;
 using RalriNor.Win.Platform;
@@ -80,7 +79,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
             if (ok) dlg.Hide();
             else Err(setting ? "设置失败，请重试" : "原账户密码错误或写入失败");
         }
-        dlg.PrimaryButtonClick += (_, args) =>
+        dlg.PrimaryButtonClick += (sender, args) =>
         {
             // Cancelling keeps the dialog open while Submit runs; only a successful result calls
             // Hide, so a wrong password or failed write leaves the entered fields in place.
@@ -133,7 +132,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
             masterF.Value = "";
             masterF.FocusInput();
         }
-        dlg.PrimaryButtonClick += (_, args) =>
+        dlg.PrimaryButtonClick += (sender, args) =>
         {
             args.Cancel = true;
             _ = Submit();
@@ -146,7 +145,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
         if (passed) next();
     }
 
-    private void OnCopyAccountCode(object s, RoutedEventArgs e)
+    private void OnCopyAccountCodeText(object s, RoutedEventArgs e)
     {
         if (AccountCodeText.Text.Length == 0) return;
 

@@ -67,17 +67,17 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
         MultiAddRow.Invoked += () => AccountDialogs.ShowAddAsync(this);
         MultiSwitchRow.Invoked += () => SwitchAccountFlowAsync(true);
         MultiDeleteRow.Invoked += () => AccountDialogs.ShowDeleteAsync(this);
-        AccountKeyRow.Invoked += () => RecoveryDialogAsync();
-        AccountMasterRow.Invoked += () => MasterDialogAsync();
+        AccountKeyRow.Invoked += () => RecoveryCodeFlow.ShowAsync(XamlRoot);
+        AccountMasterRow.Invoked += () => BeginMasterEdit(AppState.HasMasterSlot() ? "change" : "");
         AccountMigrateRow.Invoked += () => Push("migrate");
         AccountNameRow.Invoked += () => RenameAccountAsync();
         TestRow.Invoked += () => SyncManager.SyncNow();
-        MasterRow.Invoked += () => MasterDialogAsync();
-        RecoveryRow.Invoked += () => RecoveryDialogAsync();
+        MasterRow.Invoked += () => BeginMasterEdit(AppState.HasMasterSlot() ? "change" : "");
+        RecoveryRow.Invoked += () => RecoveryCodeFlow.ShowAsync(XamlRoot);
         PinA.Edited += v => { if (v.Length > 0) _pinErr = ""; PinApply(); };
         PinB.Edited += v => { if (v.Length > 0) _pinErr = ""; PinApply(); };
         PinB.EnterPressed += () => SavePinAsync();
-        DonateRow.Invoked += () => DonateDialogAsync();
+        DonateRow.Invoked += () => ShowRewardAsync();
         GithubRow.Invoked += () =>
         {
             // 地址没填上之前入口是摆着的,点了也得有句回话。

@@ -49,11 +49,11 @@ namespace RalriNor.Win.Pages
         {
             switch (pre.Slot)
             {
-                case AccountMigrate.Slot.Ready:
+                case AccountMigrate.Slot.Empty:
                     await UploadAsync(null);
                     break;
-                case AccountMigrate.Slot.Blocked:
-                case AccountMigrate.Slot.Occupied:
+                case AccountMigrate.Slot.Other:
+                case AccountMigrate.Slot.Mine:
                     await AskOursAsync();
                     break;
                 default:
@@ -196,9 +196,10 @@ namespace RalriNor.Win.Pages
                 try
                 {
                     if (pass.Value.Length == 0) { args.Cancel = true; warn.Visibility = Visibility.Visible; warn.Text = "请输入账户密码"; return; }
-                    var r = await Task.Run(() => AccountMigrate.VerifyAsRemote(pass.Value));
-                    if (r.error != null) { args.Cancel = true; warn.Visibility = Visibility.Visible; warn.Text = r.error; return; }
-                    verified = true; sameUser = r.sameUser; takesCloudKey = r.takesCloudKey;
+                    var master = pass.Value;
+                    var r = await Task.Run(() => AccountMigrate.VerifyRemoteMaster(master));
+                    if (!r.Ok) { args.Cancel = true; warn.Visibility = Visibility.Visible; warn.Text = r.Message.Length > 0 ? r.Message : "账户密码不对"; return; }
+                    verified = true; sameUser = r.SameUser; takesCloudKey = r.TakesCloudKey;
                 }
                 finally { deferral.Complete(); }
             };

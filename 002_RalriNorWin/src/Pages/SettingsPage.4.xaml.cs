@@ -7,6 +7,7 @@ using RalriNor.Core.Crypto;
 using RalriNor.Core.Import;
 using RalriNor.Core.Model;
 using RalriNor.Core.State;
+using RalriNor.Core.Storage;
 using RalriNor.Core.Util;
 using RalriNor.Win.Platform;
 
@@ -100,7 +101,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
             if (r == RevokeResult.Ok) { dialog.Hide(); RenderAccountUsers(); return; }
             // A failed revoke shows one of two messages: "retry" when AppState reports Error,
             // otherwise "unlock first".
-            error.Text = AppState.Status == AppStatus.Error ? "操作失败，请重试" : "请先解锁";
+            error.Text = r == RevokeResult.Failed && AppState.Status == AppStatus.Unlocked ? "操作失败，请重试" : "请先解锁";
             error.Visibility = Visibility.Visible;
         };
         await DialogTracker.ShowTrackedAsync(dialog);

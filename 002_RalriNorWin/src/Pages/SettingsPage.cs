@@ -7,9 +7,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using RalriNor.Core.Crypto;
-using RalriNor.Core.Diag;
 using RalriNor.Core.Model;
-using RalriNor.Core.Otp;
 using RalriNor.Core.State;
 using RalriNor.Core.Storage;
 using RalriNor.Core.Sync;
@@ -136,7 +134,7 @@ public sealed partial class SettingsPage : Page
 		RemovePinDialogAsync();
 	}
 
-	private async Task<bool> MasterGateAsync(string action)
+	private async Task<bool> MasterGateDialogAsync(string action)
 	{
 		// When no account password can be verified there is nothing to confirm, so the gate
 		// passes.
@@ -179,7 +177,8 @@ public sealed partial class SettingsPage : Page
 			Tick(async delegate
 			{
 				busy = true;
-				bool master = await Auth.VerifyMasterAsync(masterF.Value);
+				string pw = masterF.Value;
+				bool master = await Task.Run(() => AppState.VerifyMaster(pw));
 				busy = false;
 				if (master)
 				{
@@ -190,8 +189,6 @@ public sealed partial class SettingsPage : Page
 				{
 					err.Text = "账户密码不正确";
 					err.Visibility = Visibility.Visible;
-					// Called on every wrong password in this page, alongside showing the error.
-					VaultUnlock.RunKdf<bool>();
 				}
 			});
 		};
@@ -330,7 +327,7 @@ public sealed partial class SettingsPage : Page
 		};
 		newF.Edited += delegate(string s)
 		{
-			bar.From(VaultCrypto.Entropy(s));
+			bar.Show(s);
 		};
 		panel.Children.Add(newF);
 		panel.Children.Add(bar);
@@ -363,11 +360,12 @@ public sealed partial class SettingsPage : Page
 			}
 			string newP = newF.Value;
 			string conf = confirmF.Value;
-			// New passwords need at least 65 bits of estimated entropy; this is checked before the
+			// New passwords must pass the account-password policy; this is checked before the
 			// match check and before any key derivation.
-			if (VaultCrypto.Entropy(newP) < 65.0)
+			string? weak = PasswordStrength.PolicyError(newP);
+			if (weak != null)
 			{
-				err.Text = "新账户密码强度不足：至少需要 65 bit 熵。";
+				err.Text = weak;
 				err.Visibility = Visibility.Visible;
 				ev.Cancel = true;
 				return;
@@ -391,53 +389,49 @@ public sealed partial class SettingsPage : Page
 					{
 						err.Text = "原账户密码不正确";
 						err.Visibility = Visibility.Visible;
-						VaultUnlock.RunKdf<bool>();
 						return;
 					}
 					bool nsame = false;
-					// Every user that has a master slot is tested, so a new password equal to any
-					// stored account password is rejected, not only the current one.
-					foreach (UserRec u2 in AppState.Users)
+					// The current account password is tested, so a new password equal to it is
+					// rejected.
+					if (AppState.VerifyMaster(newP))
 					{
-						if (u2.MasterSlot != null && AppState.VerifyMasterRec(u2, newP))
-						{
-							nsame = true;
-						}
+						nsame = true;
 					}
 					if (nsame)
 					{
 						err.Text = "新账户密码不能与原账户密码相同";
 						err.Visibility = Visibility.Visible;
-						VaultUnlock.RunKdf<bool>();
+					}
+					else if (await AppState.ChangeMasterAsync(old, newP))
+					{
+						dlg.Hide();
 					}
 					else
 					{
-						AppState.SetMaster(newP);
-						dlg.Hide();
+						err.Text = "原账户密码错误或写入失败";
+						err.Visibility = Visibility.Visible;
 					}
 				});
 			}
 			else
 			{
-				Tick(delegate
+				Tick(async delegate
 				{
-					UserRec u = AppState.CurrentStore();
-					if (AppState.Users.Any((UserRec o) => o.MasterSlot != null && new VaultFile
-					{
-						MasterSlot = o.MasterSlot
-					}.TryUnlockMaster(Kdf.Run(newP, o.MasterSlot.Salt, o.MasterSlot.KdfProfile) ?? new byte[0])))
+					if (AppState.VerifyMaster(newP))
 					{
 						err.Text = "新账户密码不能与原账户密码相同";
 						err.Visibility = Visibility.Visible;
-						VaultUnlock.RunKdf<bool>();
+					}
+					else if (await AppState.SetMasterPasswordAsync(newP))
+					{
+						AppState.NoteActivity();
+						dlg.Hide();
 					}
 					else
 					{
-						(u.Dek, u.MasterSlot) = AppState.CreateMasterSlot(newP);
-						AppState.EnsureMasterKdf(u);
-						AppState.IsUnlocked = true;
-						AppState.TouchActivity();
-						dlg.Hide();
+						err.Text = "设置失败，请重试";
+						err.Visibility = Visibility.Visible;
 					}
 				});
 			}
@@ -502,15 +496,12 @@ public sealed partial class SettingsPage : Page
 		};
 		copyBtn.Click += delegate
 		{
-			VDialog.StartGuarded(delegate
+			bool copied = App.Root is { } root && ClipboardService.CopySecret(root, code.Text);
+			copyIcon.Glyph = copied ? "\uE73E" : "\uE711";
+			Tick(async delegate
 			{
-				Clip.Copy(code.Text, clearAfter: false);
-			}, delegate
-			{
-				copyIcon.Glyph = "";
-				_ = VDialog.Delay(1200);
-				_ = VDialog.Idle;
-				copyIcon.Glyph = "";
+				await Task.Delay(1200);
+				copyIcon.Glyph = "\uE8C8";
 			});
 		};
 		stage2.Children.Add(copyBtn);
@@ -555,7 +546,6 @@ public sealed partial class SettingsPage : Page
 					{
 						err.Text = "账户密码不正确";
 						err.Visibility = Visibility.Visible;
-						VaultUnlock.RunKdf<bool>();
 					}
 					else
 					{

@@ -517,7 +517,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
         int classes = new[] { p.Any(char.IsLower), p.Any(char.IsUpper), p.Any(char.IsDigit),
                               p.Any(c => !char.IsLetterOrDigit(c)) }.Count(x => x);
         return Account.Text.Trim().Length > 0
-            && p.Length >= 8 && classes >= 3 && PasswordStrength.Of(p) >= PasswordStrength.Good
+            && p.Length >= 8 && classes >= 3 && PasswordStrength.Of(p) >= Strength.GOOD
             && p == Confirm.Value;
     }
 
@@ -530,7 +530,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
         int classes = new[] { p.Any(char.IsLower), p.Any(char.IsUpper), p.Any(char.IsDigit),
                               p.Any(x => !char.IsLetterOrDigit(x)) }.Count(x => x);
         SetReq(ReqMixIcon, ReqMixText, classes >= 3);
-        SetReq(ReqStrongIcon, ReqStrongText, p.Length > 0 && PasswordStrength.Of(p) >= PasswordStrength.Good);
+        SetReq(ReqStrongIcon, ReqStrongText, p.Length > 0 && PasswordStrength.Of(p) >= Strength.GOOD);
         ConfirmRow.Visibility = c.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         SetReq(ConfirmIcon, ConfirmText, p == c);
         ConfirmText.Text = p == c ? "两次一致" : "两次不一致";
@@ -653,7 +653,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
     {
         RecoveryCode.Text = RecoveryOnScreen();
         // 在已有账户上接着设：按钮直接叫「继续」，他点了就往下走
-        EnterBtn.Content = AppState.Status == AppStatus.Recovery && !_accountSetup ? "完成" : "继续";
+        EnterBtn.Content = AppState.Status == AppStatus.Unlocked && !_accountSetup ? "完成" : "继续";
         EnterBtn.IsEnabled = SavedCheck.IsChecked == true;
     }
 
@@ -688,7 +688,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
             return;
         }
         // 程序本身停在助记码状态（AppStatus.Recovery）时，确认之后就交给它
-        if (AppState.Status == AppStatus.Recovery)
+        if (AppState.Status == AppStatus.Unlocked)
         {
             AppState.ConfirmRecoveryCode();
             return;

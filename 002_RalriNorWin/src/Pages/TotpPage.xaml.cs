@@ -63,7 +63,7 @@ public sealed partial class TotpPage : Page, ICrumbProvider, IStateAware, IRefre
 
     public void RefreshState()
     {
-        if (Core.Sync.SyncManager.Phase == Core.Sync.SyncPhase.Syncing) return;
+        if (Core.Sync.SyncManager.Phase == Core.Sync.SyncPhase.Busy) return;
         // Only one refresh is queued at a time. Later notifications fold into it, and the flag
         // clears when it runs.
         if (_refreshQueued) return;
@@ -73,7 +73,7 @@ public sealed partial class TotpPage : Page, ICrumbProvider, IStateAware, IRefre
             _refreshQueued = false;
             // Sync may have started between queueing and running, so the phase is checked again
             // here.
-            if (Core.Sync.SyncManager.Phase == Core.Sync.SyncPhase.Syncing) return;
+            if (Core.Sync.SyncManager.Phase == Core.Sync.SyncPhase.Busy) return;
             Refresh();
         });
     }
@@ -218,7 +218,7 @@ public sealed partial class TotpPage : Page, ICrumbProvider, IStateAware, IRefre
 
     private async void OnAdd(object sender, RoutedEventArgs e)
     {
-        var r = await NewItemDialog.ShowAsync(Frame, tokenHost: true);
+        var r = await NewItemDialog.ShowAsync(Frame, null, tokenHost: true);
         if (r == ContentDialogResult.Primary) Refresh();
     }
 

@@ -54,13 +54,13 @@ public sealed partial class VaultPage : Page, ICrumbProvider, IStateAware, IRefr
 
     public void RefreshState()
     {
-        if (SyncManager.Phase == SyncPhase.Syncing) return;
+        if (SyncManager.Phase == SyncPhase.Busy) return;
         if (_refreshQueued) return;
         _refreshQueued = true;
         DispatcherQueue.TryEnqueue(() =>
         {
             _refreshQueued = false;
-            if (SyncManager.Phase == SyncPhase.Syncing) return;
+            if (SyncManager.Phase == SyncPhase.Busy) return;
             Refresh();
         });
     }
