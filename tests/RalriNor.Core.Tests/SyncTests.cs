@@ -183,6 +183,28 @@ public class SyncTests(DavServer dav)
     }
 
     [Fact]
+    public void ForeignFilesStayAndAWrongDrivePasswordIsReported()
+    {
+        var (_, _, code) = TwoDevices();
+        var foreign = Path.Combine(dav.Root, code, "items", "readme.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(foreign)!);
+        File.WriteAllText(foreign, "not ours");
+        SyncManager.SyncNowBlocking();
+        Assert.Equal(SyncPhase.Ok, SyncManager.Phase);
+        Assert.True(File.Exists(foreign));
+
+        WebdavJoin.SaveCredentials(dav.Url, DavServer.User, "wrong-drive-pass");
+        SyncManager.SyncNowBlocking();
+        Assert.Equal(SyncPhase.Error, SyncManager.Phase);
+        Assert.Contains("401", SyncManager.Message);
+
+        Env.NewDevice();
+        SettingsStore.Update(s => s.AllowInsecureWebdav = true);
+        WebdavJoin.SaveCredentials(dav.Url, DavServer.User, "wrong-drive-pass");
+        Assert.StartsWith("网盘读取失败", WebdavJoin.Join(Env.Master, code));
+    }
+
+    [Fact]
     public void PlainHttpIsRefusedBeforeAnythingIsSent()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
