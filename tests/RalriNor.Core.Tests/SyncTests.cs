@@ -13,13 +13,14 @@ namespace RalriNor.Core.Tests;
 public class SyncTests(DavServer dav)
 {
     /// <summary>Device A creates an account online; device B joins it with the code and master password.</summary>
-    private (string a, string b, string code) TwoDevices()
+    private (string a, string b, string code) TwoDevices(Action? onA = null)
     {
         var a = Env.NewDevice();
         dav.Connect();
         var reg = AppState.RegisterUser("同步账户", Env.Master);
         Assert.True(reg.Ok, reg.Error);
         AppState.FinishSetupFlow();
+        onA?.Invoke();
         SyncManager.SyncNowBlocking();
         Assert.Equal(SyncPhase.Ok, SyncManager.Phase);
         var code = SettingsStore.Current.AccountCode;
@@ -70,14 +71,10 @@ public class SyncTests(DavServer dav)
     [Fact]
     public void ItemsSyncBothWaysNewestWinsAndPurgedStayGone()
     {
-        var (a, b, _) = TwoDevices();
-        On(a);
-        var keep = Login("keep", "pw-1");
-        var drop = Login("drop", "pw-2");
-        var purge = Login("purge", "pw-3");
-        SyncManager.SyncNowBlocking();
+        VaultItem keep = null!, drop = null!, purge = null!;
+        var (a, b, _) = TwoDevices(() => (keep, drop, purge) = (Login("keep", "pw-1"), Login("drop", "pw-2"), Login("purge", "pw-3")));
 
-        On(b);
+        // B is still in its first session after joining: its purge must outlive the restart.
         SyncManager.SyncNowBlocking();
         Assert.Equal("pw-1", AppState.Vault.EntryById(keep.Id)?.Password);
         Assert.NotNull(AppState.Vault.EntryById(purge.Id));
@@ -127,6 +124,29 @@ public class SyncTests(DavServer dav)
         On(a);
         SyncManager.SyncNowBlocking();
         Assert.Contains(AppState.CurrentProfileDevices(), d => d.DeviceId == bId);
+    }
+
+    [Fact]
+    public void DevicesThatLeaveStayOffTheList()
+    {
+        var (a, b, code) = TwoDevices();
+        var c = Env.NewDevice();
+        dav.Connect();
+        Assert.Null(WebdavJoin.Join(Env.Master, code));
+        On(a);
+        SyncManager.SyncNowBlocking();
+        Assert.Equal(3, AppState.CurrentProfileDevices().Count);
+
+        // B moves the account to local, C exits to the wizard: each takes itself off the list.
+        On(b);
+        SyncManager.SyncNowBlocking();
+        Assert.True(AccountMigrate.ToLocalAsync(Env.Master).Result.Ok);
+        On(c);
+        SyncManager.SyncNowBlocking();
+        AppState.ExitToWizard();
+        On(a);
+        SyncManager.SyncNowBlocking();
+        Assert.Single(AppState.CurrentProfileDevices());
     }
 
     [Fact]

@@ -1037,6 +1037,7 @@ public static class AppState
                 {
                     var newProfile = us.Profile.Clone();
                     newProfile.Devices.RemoveAll(d => d.DeviceId == devId);
+                    newProfile.RemovedDevices = DeviceListMerge.WithRemoved(newProfile.RemovedDevices, devId, Time.NowMs());
                     var newText = UserFileFormat.RewriteProfile(
                         new UserFileFormat.UserSession(us.UserId, us.Rev, us.UpdatedAt, us.Vk, us.Pepper,
                             us.KekSpec, us.Salt, newEntries, us.Profile, us.PasswordKek, us.WriterDeviceId),

@@ -209,7 +209,7 @@ public static class AccountRegistry
     public static bool CurrentIsGhost() => !string.IsNullOrWhiteSpace(Data.Current) && !HasLocalData(Data.Current);
 
     /// <summary>Files that belong <em>per account</em> — everything else under the data dir stays shared.</summary>
-    static readonly string[] AccountDirFiles = ["vault.pm", "user.pmu", "settings.json", "account.json", "trusted.json", "avatar_photo"];
+    static readonly string[] AccountDirFiles = ["vault.pm", "user.pmu", "settings.json", "account.json", "trusted.json", "purged.json", "avatar_photo"];
 
     /// <summary>
     /// One-time move of a pre-multi-account data dir: its per-account files migrate into a subfolder

@@ -7,6 +7,7 @@ using RalriNor.Core.Crypto;
 using RalriNor.Core.Model;
 using RalriNor.Core.State;
 using RalriNor.Core.Storage;
+using RalriNor.Core.Util;
 
 namespace RalriNor.Core.Sync;
 
@@ -506,6 +507,7 @@ public static class AccountMigrate
         var entries = session.Entries.Where(e => e.Type != 1 || e.Id != devId).ToList();   //设备项 = Type 1
         var data = session.Profile.Clone();
         data.Devices.RemoveAll(d => d.DeviceId == devId);
+        data.RemovedDevices = DeviceListMerge.WithRemoved(data.RemovedDevices, devId, Time.NowMs());
         // If neither the entries nor the profile devices changed, nothing is pushed and nothing is
         // deleted.
         if (entries.Count == session.Entries.Count && data.Devices.Count == session.Profile.Devices.Count)
