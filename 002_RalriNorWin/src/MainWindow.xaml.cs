@@ -12,6 +12,7 @@ using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation.Peers;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Navigation;
@@ -62,6 +63,10 @@ namespace RalriNor.Win
         {
             this.InitializeComponent();
             Title = "密码管家";
+            // The auto-lock counts idle time from the user's last input in the window, handled or not.
+            foreach (var ev in new[] { UIElement.PointerPressedEvent, UIElement.PointerMovedEvent, UIElement.PointerWheelChangedEvent })
+                RootGrid.AddHandler(ev, new PointerEventHandler((_, _) => AppState.NoteActivity()), true);
+            RootGrid.AddHandler(UIElement.KeyDownEvent, new KeyEventHandler((_, _) => AppState.NoteActivity()), true);
             _hwnd = WinRT.Interop.WindowNative.GetWindowHandle(this);
             _tray = new TrayIcon(_hwnd, "密码管家", Restore, Exit);
 
@@ -324,6 +329,9 @@ namespace RalriNor.Win
             if (Body.Content is SetupPage) return null;
             if (AppState.Status == AppStatus.NeedReauth) return ("reauth", r => ReauthGateDialog.ShowAsync(r));
             if (AppState.Status != AppStatus.Unlocked) return null;
+            // Another computer revoked this one: the gate lets it sign in again or leave.
+            if (AppState.DemotedNotice)
+                return ("demoted", async r => { await ReauthGateDialog.ShowAsync(r); AppState.DismissDemotedNotice(); });
             if (AppState.JoinMasterGatePending) return ("join", JoinMasterGateDialog.ShowAsync);
             if (AppState.PendingRecoveryCode is { Length: > 0 } code)
                 return ("recovery", r => RecoveryCodeDialog.ShowAsync(r, "新的账户密钥",

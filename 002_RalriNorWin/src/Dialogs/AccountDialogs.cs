@@ -102,6 +102,7 @@ public static class AccountDialogs
 
         var body = new StackPanel { Spacing = 4 };
         var others = AppState.OtherAccounts();
+        string? chosen = null;
         if (others.Count == 0)
             body.Children.Add(new TextBlock
             {
@@ -129,16 +130,18 @@ public static class AccountDialogs
             line.Children.Add(del);
 
             var b = Row(line);
-            del.Click += async (_, _) =>
+            del.Click += (_, _) =>
             {
+                chosen = code;
                 dlg.Hide();
-                await ConfirmDeleteAsync(host, code);
             };
             body.Children.Add(b);
         }
 
         dlg.Content = body;
         await DialogTracker.ShowTrackedAsync(dlg);
+        // One dialog at a time: the confirmation opens once this list has closed.
+        if (chosen != null) await ConfirmDeleteAsync(host, chosen);
     }
 
     private static async Task ConfirmDeleteAsync(Page host, string code)

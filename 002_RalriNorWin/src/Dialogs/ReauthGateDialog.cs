@@ -19,12 +19,22 @@ public sealed class ReauthGateDialog : ContentDialog
     /// exit.
     /// </summary>
     public static async Task<ContentDialogResult> ShowAsync(XamlRoot root)
-        => await DialogTracker.ShowTrackedAsync(new ReauthGateDialog { XamlRoot = root });
+    {
+        var gate = new ReauthGateDialog { XamlRoot = root };
+        while (true)
+        {
+            var result = await DialogTracker.ShowTrackedAsync(gate);
+            // One dialog at a time: the exit is confirmed once the gate has closed; a cancel reopens it.
+            if (!gate._exitAsked || await gate.ConfirmExitAsync()) return result;
+            gate._exitAsked = false;
+        }
+    }
 
     private readonly TextBox _code;
     private readonly SecretField _master = new();
     private readonly TextBlock _err;
     private bool _busy;
+    private bool _exitAsked;
 
     private ReauthGateDialog()
     {
@@ -89,13 +99,15 @@ public sealed class ReauthGateDialog : ContentDialog
         Hide();
     }
 
-    private async void OnExit(ContentDialog sender, ContentDialogButtonClickEventArgs args)
+    private void OnExit(ContentDialog sender, ContentDialogButtonClickEventArgs args)
     {
-        // Cancel immediately: the exit is confirmed in a second dialog, and this one hides only
-        // after that.
-        args.Cancel = true;
-        if (_busy) return;
+        // The gate closes; ShowAsync then asks for the confirmation in a second dialog.
+        if (_busy) args.Cancel = true;
+        else _exitAsked = true;
+    }
 
+    private async Task<bool> ConfirmExitAsync()
+    {
         // 再确认一道，以免误点
         var confirm = new ContentDialog
         {
@@ -113,12 +125,11 @@ public sealed class ReauthGateDialog : ContentDialog
                      + "网盘上的数据不受影响，之后还能用「账户代码 + 账户密码」接回来。",
             },
         };
-        if (await DialogTracker.ShowTrackedAsync(confirm) != ContentDialogResult.Primary) return;
+        if (await DialogTracker.ShowTrackedAsync(confirm) != ContentDialogResult.Primary) return false;
 
-        // Clears this account's local data and returns to the first-run wizard; then the gate is
-        // hidden.
+        // Clears this account's local data and returns to the first-run wizard.
         AppState.ExitToWizard();
-        Hide();
+        return true;
     }
 
     private void ShowErr(string text)

@@ -115,6 +115,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
         // Even on a fresh entry, a recovery code still pending from an account created earlier
         // takes priority over the welcome screen.
         _step = AppState.PendingRecoveryCode.Length > 0 ? Step.Recovery : Step.Welcome;
+        ApplyOobeShortcut();
         _shown = _step;
         Render();
     }
