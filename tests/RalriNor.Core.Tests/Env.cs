@@ -1,3 +1,4 @@
+using System.Reflection;
 using RalriNor.Core.State;
 using RalriNor.Core.Storage;
 using RalriNor.Core.Sync;
@@ -50,6 +51,15 @@ public static class Env
         return r;
     }
 
-    /// <summary>Vault writes run in the background; give them time to land before reading files.</summary>
-    public static void Settle() => Thread.Sleep(300);
+    /// <summary>
+    /// Vault writes run in the background (AppState.SaveVaultCore, numbered by _saveSeq): wait until
+    /// the last one queued has been written before reading files.
+    /// </summary>
+    public static void Settle()
+    {
+        const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Static;
+        long Read(string name) => (long)typeof(AppState).GetField(name, Hidden)!.GetValue(null)!;
+        for (var waited = 0; Read("_savedSeq") < Read("_saveSeq") && waited < 10_000; waited += 20) Thread.Sleep(20);
+        lock (typeof(AppState).GetField("SaveGate", Hidden)!.GetValue(null)!) { }
+    }
 }
