@@ -53,6 +53,18 @@ public class RuleTests
         Assert.Equal(("old note", "new-pw"), (now.Note, now.Password));
         Assert.Single(AppState.Vault.Live(), i => i.IsPlatform());
         Assert.Null(PendingImport.Plan);
+
+        // Two token fields taken from the table: the later choice keeps the earlier one.
+        var host = AppState.AddItem(null, ItemKind.ENTRY, i => { i.Title = "令牌"; i.TokenHost = true; return i; });
+        var token = AppState.AddItem(host.Id, ItemKind.ENTRY, i => { i.Title = "GitHub"; i.Username = "octo"; i.Totp = new TotpConfig { Secret = "JBSWY3DPEHPK3PXP" }; return i; });
+        var tokens = ImportReader.Read("table.xlsx", ExportTable.Build(true));
+        AppState.UpdateItem(token.Id, i => { i.Totp = new TotpConfig { Secret = "GEZDGNBVGY3TQOJQ", Algorithm = TotpAlgorithm.SHA256 }; return i; });
+        var tokenPlan = ImportPlanner.Plan(tokens.Items!, AppState.Vault.Items, tokens.Label);
+        Assert.Equal(2, tokenPlan.Conflicts.Count);
+        tokenPlan.Conflicts.ForEach(c => c.UseImported = true);
+        ImportApplier.Apply(tokenPlan);
+        var totp = AppState.Vault.EntryById(token.Id)!.Totp!;
+        Assert.Equal(("JBSWY3DPEHPK3PXP", TotpAlgorithm.SHA1), (totp.Secret, totp.Algorithm));
     }
 
     [Fact]
@@ -63,6 +75,9 @@ public class RuleTests
         Assert.NotNull(ImportReader.Read("vault.pm", "not a vault"u8.ToArray()).Error);
         Assert.Null(VaultFileFormat.Parse("PMV2 but not really"));
         Assert.Null(UserFileFormat.Parse("garbage"));
+        // A table whose header has blank or repeated names reads by the first column of each name.
+        var odd = XlsxWriter.Build([new XlsxSheet(ExportTable.PasswordSheet, ["标题", "类别", "", " ", "标题"], [["论坛", "平台", "", "", "别的"]])]);
+        Assert.Equal("论坛", ImportReader.Read("odd.xlsx", odd).Items!.Single().Title);
 
         AppState.Lock();
         var good = File.ReadAllText(DataPaths.UserFile);
@@ -77,6 +92,23 @@ public class RuleTests
         var vault = VaultFileFormat.Parse(File.ReadAllText(DataPaths.VaultFile))!;
         Assert.Null(VaultFileFormat.DecryptBody(vault, Primitives.RandomBytes(32)));
         Assert.True(AppState.UnlockWithMaster(Env.Master).Ok);
+    }
+
+    [Fact]
+    public void ADeviceSlotThatNoLongerOpensIsReplaced()
+    {
+        Env.NewAccount();
+        var us = AppState.UserSession!;
+        var parsed = UserFileFormat.Parse(File.ReadAllText(DataPaths.UserFile))!;
+        // The slot for device B wraps the key to another public key, so B's own key cannot open it.
+        EcKeyPair b = Ec.Generate(), other = Ec.Generate();
+        var bId = Ec.IdOf(b.PublicKey);
+        var stale = UserFileFormat.Parse(UserFileFormat.EnsureDeviceSlot(parsed, us, bId, other.PublicKey, DeviceIdentity.PrivateKey())!.Value.Blob)!;
+        Assert.Null(UserFileFormat.OpenWithDevice(stale, bId, b.PrivateKey));
+
+        var adopted = UserFileFormat.AdoptUserFile(stale, us.Vk, bId, b.PublicKey, b.PrivateKey, us.Pepper)!.Value;
+        Assert.True(adopted.Changed);
+        Assert.NotNull(UserFileFormat.OpenWithDevice(UserFileFormat.Parse(adopted.Blob)!, bId, b.PrivateKey));
     }
 
     [Fact]

@@ -171,6 +171,30 @@ public class SyncTests(DavServer dav)
     }
 
     [Fact]
+    public void ARoundStartedWithTheOldKeyPushesOnlyUnderTheRotatedOne()
+    {
+        Env.NewDevice();
+        dav.Connect();
+        Assert.True(AppState.RegisterUser("轮换", Env.Master).Ok);
+        AppState.FinishSetupFlow();
+        Login("before", "pw-1");
+        SyncManager.SyncNowBlocking();
+        var oldKey = AppState.Session!.Vk.ToArray();
+        // The key is rotated and the cloud's identity and items move to it.
+        Assert.Null(AppState.RotateLocalVaultKey(Env.Master));
+        Assert.True(WebdavJoin.PushIdentityNow(File.ReadAllText(DataPaths.UserFile)));
+        var box = SyncManager.Backends().Single();
+        ItemSync.RunOnce(box, AppState.Session!.Vk.ToArray());
+        var late = Login("late", "pw-2");
+
+        ItemSync.RunOnce(box, oldKey);
+        var hashes = Directory.GetFiles(Path.Combine(dav.Root, SettingsStore.Current.AccountCode, "items"))
+            .Select(f => ItemNaming.ParseName(Path.GetFileName(f))?.itemId).ToList();
+        Assert.Contains(ItemCrypto.ItemIdHash(AppState.Session!.Vk, late.Id), hashes);
+        Assert.DoesNotContain(ItemCrypto.ItemIdHash(oldKey, late.Id), hashes);
+    }
+
+    [Fact]
     public void LocalAccountMovesToTheCloudAndBack()
     {
         Env.NewAccount("本地");

@@ -10,12 +10,12 @@ public static class DeviceIdentity
 
     private static readonly object Gate = new();
     private static string _id = "";
-    private static byte[]? _priv;
+    private static volatile byte[]? _priv;
     private static byte[]? _pub;   // 缓存,免得每次签名/配对都做一次 B64 解码
 
     public static void Ensure()
     {
-        // The unlocked fast path relies on _priv being set last-or-together with the others; the
+        // The unlocked fast path relies on _priv being set after the others (it is volatile); the
         // check is repeated under the lock so only one thread loads or generates.
         if (_priv != null) return;
         lock (Gate)
@@ -29,16 +29,16 @@ public static class DeviceIdentity
             // 16-character id; otherwise a new pair replaces it and the device id changes.
             if (priv != null && pub != null && Ec.IdOf(pub).Length == 16)
             {
-                _priv = priv;
                 _pub = pub;
                 _id = Ec.IdOf(pub);
+                _priv = priv;
                 return;
             }
 
             var kp = Ec.Generate();
-            _priv = kp.PrivateKey;
             _pub = kp.PublicKey;
             _id = Ec.IdOf(kp.PublicKey);
+            _priv = kp.PrivateKey;
             // The new pair is written back so later runs reload the same identity.
             SecureStore.Put("device_priv", Primitives.B64(kp.PrivateKey));
             SecureStore.Put("device_pub", Primitives.B64(kp.PublicKey));

@@ -109,14 +109,15 @@ public static class VaultFileFormat
 			{
 				// Device entries add a 1-byte id length (so ids are limited to 255 UTF-8 bytes)
 				// and a 2-byte ephemeral public key length.
+				if (o >= raw.Length) return null;
 				var idLen = raw[o]; o += 1;
-				if (o + idLen > raw.Length) return null;
+				if (o + idLen + 2 > raw.Length) return null;
 				id = Encoding.UTF8.GetString(Bits.Slice(raw, o, o + idLen)); o += idLen;
 				var ephLen = Bits.ReadShort(raw, o); o += 2;
 				if (o + ephLen > raw.Length) return null;
 				eph = Bits.Slice(raw, o, o + ephLen); o += ephLen;
 			}
-			if (o + 12 > raw.Length) return null;
+			if (o + 12 + 2 > raw.Length) return null;
 			var iv = Bits.Slice(raw, o, o + 12); o += 12;
 			var wLen = Bits.ReadShort(raw, o); o += 2;
 			if (o + wLen > raw.Length) return null;

@@ -140,9 +140,10 @@ public static class ImportPlanner
                         Difference("密钥", lcfg?.Secret ?? "", icfg.Secret, it =>
                         {
                             var c = it.Clone();
-                            // Starts from the local settings when they exist, so choosing the
-                            // secret leaves algorithm, digits and period as they are locally.
-                            c.Totp = lcfg?.Clone() ?? icfg.Clone();
+                            // Starts from the item's settings when they exist, so choosing the
+                            // secret leaves algorithm, digits and period as they are locally or
+                            // as an earlier choice set them.
+                            c.Totp ??= icfg.Clone();
                             c.Totp.Secret = icfg.Secret;
                             return c;
                         });
@@ -153,7 +154,7 @@ public static class ImportPlanner
                             {
                                 ItemId = localKid.Id, Context = kidContext, Field = "算法",
                                 LocalValue = lcfg.Algorithm.ToString(), ImportedValue = icfg.Algorithm.ToString(),
-                                ApplyImported = it => { var c = it.Clone(); c.Totp = lcfg.Clone(); c.Totp.Algorithm = icfg.Algorithm; return c; },
+                                ApplyImported = it => { var c = it.Clone(); c.Totp ??= lcfg.Clone(); c.Totp.Algorithm = icfg.Algorithm; return c; },
                             });
                         }
                         if (lcfg != null && lcfg.Digits != icfg.Digits)
@@ -162,7 +163,7 @@ public static class ImportPlanner
                             {
                                 ItemId = localKid.Id, Context = kidContext, Field = "位数",
                                 LocalValue = $"{lcfg.Digits} 位", ImportedValue = $"{icfg.Digits} 位",
-                                ApplyImported = it => { var c = it.Clone(); c.Totp = lcfg.Clone(); c.Totp.Digits = icfg.Digits; return c; },
+                                ApplyImported = it => { var c = it.Clone(); c.Totp ??= lcfg.Clone(); c.Totp.Digits = icfg.Digits; return c; },
                             });
                         }
                         if (lcfg != null && lcfg.Period != icfg.Period)
@@ -171,7 +172,7 @@ public static class ImportPlanner
                             {
                                 ItemId = localKid.Id, Context = kidContext, Field = "周期",
                                 LocalValue = $"{lcfg.Period} 秒", ImportedValue = $"{icfg.Period} 秒",
-                                ApplyImported = it => { var c = it.Clone(); c.Totp = lcfg.Clone(); c.Totp.Period = icfg.Period; return c; },
+                                ApplyImported = it => { var c = it.Clone(); c.Totp ??= lcfg.Clone(); c.Totp.Period = icfg.Period; return c; },
                             });
                         }
                     }

@@ -147,10 +147,9 @@ public static class XlsxImport
     {
         Dictionary<int, string>? header = rows.FirstOrDefault();
         if (header == null) return null;
-        // Duplicate trimmed column names throw here; blank names are removed only after that
-        // point.
-        return header.ToDictionary(kv => kv.Value.Trim(), kv => kv.Key)
-            .Where(kv => kv.Key.Length > 0).ToDictionary(kv => kv.Key, kv => kv.Value);
+        // Blank names are removed; of two columns with the same trimmed name the first is used.
+        return header.Where(kv => kv.Value.Trim().Length > 0).GroupBy(kv => kv.Value.Trim())
+            .ToDictionary(g => g.Key, g => g.First().Key);
     }
 
     private static string Get(Dictionary<int, string> row, Dictionary<string, int> cols, string name)

@@ -26,8 +26,8 @@ public static class AccountCode
     }
 
     /// <summary>
-    /// char.IsDigit accepts any Unicode decimal digit, not only ASCII 0–9.
+    /// Only ASCII 0–9 count as digits, as in the codes that Random draws.
     /// </summary>
     public static bool IsValid(string? s)
-        => s?.Length == Len && s.All(char.IsDigit);
+        => s?.Length == Len && s.All(char.IsAsciiDigit);
 }

@@ -255,8 +255,10 @@ namespace RalriNor.Core.State
                 // slots go straight to the IV and wrapped key.
                 if (type == EntryDevice)
                 {
+                    if (c >= all.Length)
+                        return null;
                     var idLen = all[c]; c++;
-                    if (c + idLen > all.Length)
+                    if (c + idLen + 2 > all.Length)
                         return null;
                     id = Encoding.UTF8.GetString(Bits.Slice(all, c, c + idLen));
                     c += idLen;
@@ -266,7 +268,7 @@ namespace RalriNor.Core.State
                     eph = Bits.Slice(all, c, c + ephLen);
                     c += ephLen;
                 }
-                if (c + 12 > all.Length)
+                if (c + 12 + 2 > all.Length)
                     return null;
                 var iv = Bits.Slice(all, c, c + 12); c += 12;
                 var wrappedLen = Bits.ReadShort(all, c); c += 2;
@@ -613,7 +615,7 @@ namespace RalriNor.Core.State
             profile.Devices.Add(new UserDeviceRec
             {
                 DeviceId = deviceId,
-                Name = string.IsNullOrWhiteSpace(deviceName) ? (rec?.Name ?? "") : deviceName,
+                Name = string.IsNullOrWhiteSpace(deviceName) ? (rec?.Name ?? "") : nameTrim,
                 PubKey = Crypto.Primitives.B64(devicePublicKey),
                 AddedAt = rec is { AddedAt: > 0 } ? rec.AddedAt : ts,
                 Platform = "windows"
@@ -763,17 +765,16 @@ namespace RalriNor.Core.State
             var pepperChanged = string.IsNullOrEmpty(profile.Pepper) && profilePepper is not null;
 
             var existing = parsed.Entries.FirstOrDefault(e => e.Type == EntryDevice && e.Id == myDeviceId);
+            // A slot that no longer opens with this device's key counts as none and is replaced.
+            var ds = existing is null ? null : OpenWithDevice(parsed, myDeviceId, myDevicePrivateKey);
+            if (ds is null) existing = null;
             // With a working slot and nothing to add, the original file is returned and Changed is
             // false.
             if (existing is not null && !pepperChanged)
-            {
-                var ds = OpenWithDevice(parsed, myDeviceId, myDevicePrivateKey);
-                if (ds is not null)
-                    return (OriginalBlob(parsed), false, new UserSession(ds.UserId, ds.Rev, ds.UpdatedAt,
-                        ds.Vk, profilePepper, ds.KekSpec, ds.Salt, ds.Entries, ds.Profile, ds.PasswordKek, myDeviceId));
-            }
+                return (OriginalBlob(parsed), false, new UserSession(ds.UserId, ds.Rev, ds.UpdatedAt,
+                    ds.Vk, profilePepper, ds.KekSpec, ds.Salt, ds.Entries, ds.Profile, ds.PasswordKek, myDeviceId));
 
-            // When the slot exists but the file is rewritten, slots are kept as they are;
+            // When a working slot exists but the file is rewritten, slots are kept as they are;
             // otherwise any stale slot for this id is replaced by a new one.
             var entries = existing is not null
                 ? parsed.Entries.ToList()

@@ -455,7 +455,7 @@ public static class AccountMigrate
         next.AccountCode = newCode;
         var (json, after) = UserFileFormat.RewriteProfile(session, next, DeviceIdentity.DeviceId(), DeviceIdentity.PrivateKey());
         // The identity file is rewritten before the directory is moved. If the move then fails,
-        // the file already carries the new code while the directory is still under the old one.
+        // the old file is written back, so nothing carries the new code.
         if (!Files.WriteText(DataPaths.UserFile, json)) return new Result(false, "改写账户身份失败");
 
         // 把本地账户目录搬到新代码下
@@ -470,6 +470,7 @@ public static class AccountMigrate
         }
         catch (Exception ex)
         {
+            Files.WriteText(DataPaths.UserFile, localFile);
             return new Result(false, "搬账户目录失败：" + ex.Message);
         }
         DataPaths.SetAccount(newCode);

@@ -113,9 +113,8 @@ public static class IdentitySync
         // R1/H4: a writer is trusted via a key this device already pinned for it
         // (trustedPub), or via the writer's own record inside the profile it would adopt.
         byte[]? trustedPub = TrustStore.PublicKeyOf(parsed.WriterDeviceId);
-        // A pinned key that exists but fails verification still allows the profile's own record to
-        // be tried.
-        if (trustedPub is not null && UserFileFormat.VerifyWriter(parsed, trustedPub)) return true;
+        // A pinned key decides alone: the profile's own record is tried only for a writer with none.
+        if (trustedPub is not null) return UserFileFormat.VerifyWriter(parsed, trustedPub);
         foreach (var d in profile.Devices)
         {
             if (d.DeviceId != parsed.WriterDeviceId) continue;

@@ -152,6 +152,12 @@ public static class ItemSync {
                 if (pl != null) push.Add((ItemCrypto.ItemIdHash(vk, orphanPid), pl));
             }
         }
+        // Items that don't decrypt may mean the vault key was rotated elsewhere: when this device
+        // can take the new key, nothing is pushed or swept under the old one before RunOnce
+        // retries with the new key.
+        if (unreadable > 0 && IdentitySync.ReadoptRotatedKey(box)
+            && AppState.Session?.Vk is { } rotated && !rotated.SequenceEqual(vk))
+            return new Round(merged0, 0, 0, 0, legacyMigrated, unreadable, legacySkip, identityNote);
         // The newest changes go first, so a partial upload keeps the most recent edits.
         push.Sort((x, y) => y.loc.UpdatedAt.CompareTo(x.loc.UpdatedAt));
         var nowLocal = new Dictionary<string, VaultItem>();

@@ -25,7 +25,7 @@ public static class SyncEnvelopeCrypto {
     public static Check ParseAndVerify(string text) {
         SyncEnvelope env;
         try { env = Json.Parse<SyncEnvelope>(text); } catch { return new Check.NotEnvelope(); }
-        if (env == null || env.Blob.Length == 0 || env.Device.Length == 0) return new Check.NotEnvelope();
+        if (env == null || string.IsNullOrEmpty(env.Blob) || string.IsNullOrEmpty(env.Device)) return new Check.NotEnvelope();
         // The device's own envelopes are checked against its own public key, so it never needs to
         // pair with itself.
         byte[]? pub = env.Device == DeviceIdentity.DeviceId()
@@ -34,7 +34,7 @@ public static class SyncEnvelopeCrypto {
         // An unknown sender is reported before the signature is looked at, so a bad signature from
         // an unpaired device shows as Untrusted.
         if (pub == null) return new Check.Untrusted(env.Device, env.Name);
-        byte[]? sig = Primitives.Unb64(env.Sig);
+        byte[]? sig = Primitives.Unb64(env.Sig ?? "");
         // Signature text that does not decode is treated like a failed verification, not as a
         // non-envelope.
         if (sig == null) return new Check.BadSignature();
