@@ -195,9 +195,18 @@ public sealed partial class SecretField : UserControl
             if (DigitsOnly)
             {
                 var digits = OnlyDigits(next);
-                // Rewrites Input only when something was stripped, e.g. "12a3" becomes "123",
-                // avoiding a redundant change event.
-                if (digits.Length != next.Length) Input.Password = digits;
+                // Rewrites Input, and the mirror while revealed, only when something was stripped,
+                // e.g. "12a3" becomes "123", avoiding a redundant change event.
+                if (digits.Length != next.Length)
+                {
+                    Input.Password = digits;
+                    if (Revealed)
+                    {
+                        var caret = Math.Max(0, Mirror.SelectionStart - (next.Length - digits.Length));
+                        Mirror.Text = digits;
+                        Mirror.SelectionStart = caret;
+                    }
+                }
                 next = digits;
             }
             Value = next;

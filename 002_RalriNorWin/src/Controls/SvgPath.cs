@@ -27,7 +27,7 @@ public static class SvgPath
         // Only a minus directly after a digit is split; exponents such as "1e-3" would also be
         // split here.
         spaced = Regex.Replace(spaced, @"(?<=\d)(?=-)", " "); // "5-3" → "5 -3"
-        var toks = spaced.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var toks = spaced.Split(new[] { ' ', ',', '\t', '\r', '\n', '\f' }, StringSplitOptions.RemoveEmptyEntries);
 
         var figures = new List<List<Point>>();
         List<Point>? fig = null;
@@ -91,9 +91,12 @@ public static class SvgPath
                       float c1x = 2 * x - cx2, c1y = 2 * y - cy2;
                       Cubic(fig!, x, y, c1x, c1y, c2x, c2y, ex, ey);
                       cx2 = c2x; cy2 = c2y; x = ex; y = ey; break; }
-                // Z adds nothing because every figure is rendered with IsClosed set, which closes
-                // it back to its start point.
-                case 'Z': default: break;
+                // Z adds no point because every figure is rendered with IsClosed set, which closes
+                // it back to its start point; the current point returns to that start.
+                case 'Z':
+                    { if (fig != null) { x = (float)fig[0].X; y = (float)fig[0].Y; }
+                      cx2 = x; cy2 = y; break; }
+                default: break;
             }
         }
         return figures; // no per-subpath recentring

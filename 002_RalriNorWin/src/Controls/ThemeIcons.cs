@@ -624,9 +624,9 @@ public static class ThemeIcons
             // This figure is unfilled, so it adds its corners to the geometry's bounds but paints
             // nothing.
             var f = new PathFigure { StartPoint = new Point(0, 0), IsClosed = true, IsFilled = false };
-            f.Segments.Add(new LineSegment { Point = new Point(D24, 0) });
-            f.Segments.Add(new LineSegment { Point = new Point(D24, D24) });
-            f.Segments.Add(new LineSegment { Point = new Point(0, D24) });
+            f.Segments.Add(new LineSegment { Point = Sc(new Point(D24, 0)) });
+            f.Segments.Add(new LineSegment { Point = Sc(new Point(D24, D24)) });
+            f.Segments.Add(new LineSegment { Point = Sc(new Point(0, D24)) });
             var g = new PathGeometry();
             g.Figures.Add(f);
             return g;

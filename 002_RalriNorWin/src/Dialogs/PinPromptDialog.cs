@@ -69,6 +69,9 @@ public sealed class PinPromptDialog : ContentDialog
         // async handler runs.
         PrimaryButtonClick += (_, e) => { if (!_busy && !PinOk()) e.Cancel = true; };
         PrimaryButtonClick += OnPrimary;
+        // There is no button to disable while the PIN is encrypted, so the close button (or Esc)
+        // is refused until the operation ends.
+        Closing += (_, e) => { if (_busy) e.Cancel = true; };
 
         // Fires on every close, including "先不用", so the prompt counts as dismissed whether or not
         // a PIN was set.

@@ -139,8 +139,9 @@ public sealed partial class ItemDetailPage : Page, ICrumbProvider, IStateAware, 
             .Where(i => i.ParentId == _platformId && !i.Deleted && (i.Totp != null) == _tokenDomain)
             .OrderBy(i => i.SortKey)
             .ToList();
-        // This runs before the old cards are cleared, so a visual order the vault has not yet
-        // recorded is saved before the rebuild replaces it.
+        // This runs before the old cards are cleared, so a drag reorder the vault has not yet
+        // recorded is saved before the rebuild replaces it; any other difference is the vault's
+        // newer order, which the cards are built in.
         PersistVisualOrder(children.Select(a => a.Id).ToList());
         _live.Clear();
         _cardIds.Clear();
@@ -200,10 +201,12 @@ public sealed partial class ItemDetailPage : Page, ICrumbProvider, IStateAware, 
     }
 
     // The bound collection can lag the vault, so `fresh` may be out of order with it. Apply the
-    // visual order only when it is a genuine permutation of `fresh` — a stale subset shares
-    // elements but not shape.
+    // visual order only when the user reordered it and it is a genuine permutation of `fresh` — a
+    // stale subset shares elements but not shape.
     void PersistVisualOrder(List<string> fresh)
     {
+        // Without a drag reorder still pending, the vault's order is the newer one and stands.
+        if (!_reorder.HasPending) return;
         // Nothing is bound yet on the first build, so there is no visual order to keep.
         if (Cards.ItemsSource is not System.Collections.ObjectModel.ObservableCollection<Border> cards) return;
         var current = cards.Select(b => _cardIds.TryGetValue(b, out var id) ? id : null)

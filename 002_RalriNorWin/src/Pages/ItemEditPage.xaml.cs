@@ -34,7 +34,7 @@ public sealed partial class ItemEditPage : Page, ICrumbProvider
         string plat = TitleOf(platform ? entry : VaultModel.EntryById(AppState.Vault, entry?.ParentId ?? ""));
         // The root switches to the token section only for a platform flagged as a token host;
         // accounts always sit under the vault root.
-        string root = entry?.ParentId == null && entry.TokenHost ? "动态令牌" : "密码库";
+        string root = entry?.ParentId == null && entry?.TokenHost == true ? "动态令牌" : "密码库";
         return [root, plat, platform ? "编辑平台" : "编辑账号"];
     }
 

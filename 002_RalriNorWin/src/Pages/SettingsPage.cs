@@ -173,6 +173,7 @@ public sealed partial class SettingsPage : Page
 			if (busy)
 			{
 				ev.Cancel = true;
+				return;
 			}
 			Tick(async delegate
 			{

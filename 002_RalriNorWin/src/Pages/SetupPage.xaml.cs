@@ -625,9 +625,9 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
         string master = LoginMaster.Value;
         string err = await System.Threading.Tasks.Task.Run(() => RalriNor.Core.Sync.WebdavJoin.Join(master, code, true));
         _loginBusy = false;
-        // After a cancel, the result is thrown away even if the join succeeded or failed; nothing
-        // further is shown or navigated.
-        if (_loginAbandoned) { _loginAbandoned = false; return; }   // 用户自己退出去了——别再往下安装
+        // After a cancel, the result is thrown away even if the join succeeded or failed; only the
+        // login button is re-rendered, nothing further is shown or navigated.
+        if (_loginAbandoned) { _loginAbandoned = false; RenderLogin(); return; }   // 用户自己退出去了——别再往下安装
         if (err != null)
         {
             LoginError.Text = err;

@@ -120,7 +120,7 @@ public sealed partial class TotpPage : Page, ICrumbProvider, IStateAware, IRefre
         if (rows.Count > 0) rows.Add(Row.Spacer());
 
         // This runs before SameList. If the new rows hold the same ids as the view in a different
-        // order, the view's order is written back to the vault.
+        // order while a drag reorder is pending, the view's order is written back to the vault.
         PersistVisualOrder(rows);
 
         // Only Id, Title and Subtitle are compared. A change to any other field does not rebuild
@@ -177,6 +177,8 @@ public sealed partial class TotpPage : Page, ICrumbProvider, IStateAware, IRefre
 
     private void PersistVisualOrder(List<Row> rows)
     {
+        // Without a drag reorder still pending, the vault's order is the newer one and stands.
+        if (!_reorder.HasPending) return;
         if (List.ItemsSource is not ObservableCollection<Row> cur) return;
         var curIds = cur.Where(r => !r.IsSpacer).Select(r => r.Id).ToList();
         var newIds = rows.Where(r => !r.IsSpacer).Select(r => r.Id).ToList();

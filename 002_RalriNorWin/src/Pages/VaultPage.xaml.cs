@@ -144,9 +144,11 @@ public sealed partial class VaultPage : Page, ICrumbProvider, IStateAware, IRefr
     }
 
     // When the shown order holds the same entries as the data but in a
-    // different order, the shown order is the one persisted.
+    // different order, the shown order is the one persisted, if the user reordered it.
     private void PersistVisualOrder(List<Row> rows)
     {
+        // Without a drag reorder still pending, the vault's order is the newer one and stands.
+        if (!_reorder.HasPending) return;
         if (List.ItemsSource is not ObservableCollection<Row>) return;
         var current = ((ObservableCollection<Row>)List.ItemsSource).Where(r => !r.IsSpacer).Select(r => r.Id).ToList();
         var ordered = rows.Where(r => !r.IsSpacer).Select(r => r.Id).ToList();
