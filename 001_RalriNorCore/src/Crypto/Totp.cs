@@ -28,7 +28,7 @@ public static class Totp
 		var bits = 0;
 		// Each base32 character carries 5 bits, so 8 characters give 5 bytes; leftover bits under
 		// a full byte are dropped.
-		var @out = new List<byte>(s.Length * 5 / 8);
+		var bytes = new List<byte>(s.Length * 5 / 8);
 		foreach (var c in s)
 		{
 			// 'A'-'Z' map to 0-25 and '2'-'7' to 26-31; input is already restricted to those
@@ -39,11 +39,11 @@ public static class Totp
 			if (bits >= 8)
 			{
 				bits -= 8;
-				@out.Add((byte)((buffer >> bits) & 0xff));
+				bytes.Add((byte)((buffer >> bits) & 0xff));
 			}
 		}
 		// A one-character secret yields only 5 bits and no byte, so it is treated as undecodable.
-		return @out.Count == 0 ? null : @out.ToArray();
+		return bytes.Count == 0 ? null : bytes.ToArray();
 	}
 
 	/// <summary>Current code, or null when the secret doesn't decode.</summary>

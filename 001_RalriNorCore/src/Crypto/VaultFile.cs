@@ -83,7 +83,7 @@ public static class VaultFileFormat
 		// parallelism (1 byte each).
 		var tag = Bits.ReadInt(raw, o); o += 4;
 		int m = 0, t = 0, p = 0;
-		if (tag == 1)
+		if (tag == KekSpec.Argon2Tag)
 		{
 			if (o + 6 > raw.Length) return null;
 			m = Bits.ReadInt(raw, o); o += 4;

@@ -17,7 +17,7 @@ public sealed class VaultItem
 {
     [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("kind")] public ItemKind Kind { get; set; } = ItemKind.ENTRY;
-    [JsonPropertyName("parentId")] public string? ParentId { get; set; }  // TOKEN → its platform; platform/ссылка → the current user
+    [JsonPropertyName("parentId")] public string? ParentId { get; set; }  // TOKEN → its platform; platform/link → the current user
     [JsonPropertyName("title")] public string Title { get; set; } = "";
     [JsonPropertyName("username")] public string Username { get; set; } = "";
     [JsonPropertyName("password")] public string Password { get; set; } = "";   // TOKEN: at the top level — the TOTP secret
@@ -143,7 +143,7 @@ public static class VaultModel
         var added = 0;
         foreach (var r in remote.Items)
         {
-            var cur = map.TryGetValue(r.Id, out var g) ? g : null;
+            var cur = map.TryGetValue(r.Id, out var existing) ? existing : null;
             var (winner, changed) = MergeItem(cur, r);
             // Counts every changed item, including updates and deletions, not only new ids.
             if (changed) added++;

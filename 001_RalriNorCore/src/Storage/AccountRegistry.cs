@@ -82,12 +82,12 @@ public static class AccountRegistry
     /// <summary>Clears that marker, normally once a local profile exists for the account.</summary>
     public static void MarkInitialized(string code) => SetPending(code, false);
 
-    static void SetPending(string code, bool v)
+    static void SetPending(string code, bool pending)
     {
         // An unknown code is ignored without saving, so the file is only rewritten when an entry
         // really changes.
         if (Data.Accounts.All(a => a.Code != code)) return;
-        var list = Data.Accounts.Select(a => a.Code == code ? a with { Pending = v } : a).ToList();
+        var list = Data.Accounts.Select(a => a.Code == code ? a with { Pending = pending } : a).ToList();
         Data = new(Data.Current, list);
         Save();
     }
