@@ -87,7 +87,7 @@ public static class AppState
         // With no identity session this returns true, so callers don't treat an unknown state as
         // "no password slot".
         if (s == null) return true;
-        return s.Entries.Any(e => e.Type == 0);
+        return s.Entries.Any(e => e.Type == UserFileFormat.EntryPassword);
     }
 
     /// <summary>身份文件里有没有账户密码槽（加入前判能不能验主密码）</summary>
@@ -96,7 +96,7 @@ public static class AppState
         var text = Files.ReadText(DataPaths.UserFile);
         var parsed = text == null ? null : UserFileFormat.Parse(text);
         // A missing or unparsable file gives false.
-        return parsed?.Entries.Any(e => e.Type == 0) == true;
+        return parsed?.Entries.Any(e => e.Type == UserFileFormat.EntryPassword) == true;
     }
 
     /// <summary>跟踪最近一次操作时间</summary>
@@ -215,12 +215,12 @@ public static class AppState
         DeviceIdentity.Ensure();
         if (string.IsNullOrWhiteSpace(SettingsStore.Current.DeviceName))
             SettingsStore.Update(s => s.DeviceName = DefaultDeviceName());
-        QuickUnlockAvailable = SecureStore.Get("vault_key") != null;
+        QuickUnlockAvailable = SecureStore.Get(Secure.VaultKey) != null;
         // PIN 只是设备端的一个钥匙方式：只要这台设备的安全存储里有 salt 和 wrapped，就该认可。
-        PinConfigured = SecureStore.Get("pin_salt") != null && SecureStore.Get("pin_wrapped") != null;
+        PinConfigured = SecureStore.Get(Secure.PinSalt) != null && SecureStore.Get(Secure.PinWrapped) != null;
         // If the length fails to parse it becomes 0, which falls outside 6–16 below and removes
         // the PIN.
-        PinLength = PinConfigured && int.TryParse(SecureStore.Get("pin_len"), out var len) ? len : 0;
+        PinLength = PinConfigured && int.TryParse(SecureStore.Get(Secure.PinLen), out var len) ? len : 0;
         // 上次没走完的降级在这里补做
         if (SettingsStore.Current.DeviceDowngraded) DemoteToLocal(false);
         // 改主密码后的重新登录门禁跨启动保留
@@ -432,7 +432,7 @@ public static class AppState
         var parsed = UserFileFormat.Parse(text);
         if (parsed == null) return new UnlockResult(false, false, "这不是当前版本的身份文件（需要 PMU1）");
         // The pepper may be null here; OpenWithMaster receives it as it is.
-        var pepper = SecureStore.Get("user_pepper")?.Let(Primitives.Unb64);
+        var pepper = SecureStore.Get(Secure.Pepper)?.Let(Primitives.Unb64);
         var opened = UserFileFormat.OpenWithMaster(parsed, master, pepper);
         if (opened == null)
         {
@@ -454,7 +454,7 @@ public static class AppState
             DeviceIdentity.PrivateKey(), SettingsStore.Current.DeviceName,
             null, opened.Pepper ?? CachedPepper());
         var us = opened;
-        if (merged != null) { Files.WriteText(DataPaths.UserFile, merged.Value.Item1); us = merged.Value.Item2; }
+        if (merged != null) { Files.WriteText(DataPaths.UserFile, merged.Value.Blob); us = merged.Value.Session; }
         var vaultText = Files.ReadText(DataPaths.VaultFile);
         VaultSession session;
         if (vaultText == null)
@@ -479,7 +479,7 @@ public static class AppState
             Vault = v;
             // The device entry is added only when it is missing. Otherwise the parsed keyring is
             // reused as it is.
-            var entries = parsedVault.Entries.Any(e => e.Type == 1 && e.Id == devId)
+            var entries = parsedVault.Entries.Any(e => e.Type == VaultFileFormat.EntryDevice && e.Id == devId)
                 ? parsedVault.Entries
                 : VaultFileFormat.WithEntry(parsedVault.Entries, VaultFileFormat.DeviceEntry(us.Vk, devId, pub));
             session = new VaultSession(us.Vk, parsedVault.KekSpec, parsedVault.Salt, entries);
@@ -513,24 +513,24 @@ public static class AppState
         if (text == null) return new UnlockResult(false, false, "库文件缺失");
         var parsed = VaultFileFormat.Parse(text);
         if (parsed == null) return new UnlockResult(false, false, "这不是当前版本的库文件（需要 PMV2）");
-        var tw = VaultFileFormat.UnwrapWithMaster(parsed, master);
-        if (tw == null)
+        var unwrapped = VaultFileFormat.UnwrapWithMaster(parsed, master);
+        if (unwrapped == null)
         {
             RegisterAuthFailure();
-            var d = AuthCooldownSec();
+            var left = AuthCooldownSec();
             return new UnlockResult(false, true,
-                "账户密码错误" + (d > 0 ? $"，请 {d} 秒后再试" : ""));
+                "账户密码错误" + (left > 0 ? $"，请 {left} 秒后再试" : ""));
         }
-        var vk = tw.Vk;
+        var vk = unwrapped.Vk;
         var body = VaultFileFormat.DecryptBody(parsed, vk);
         if (body == null) return new UnlockResult(false, false, "正文解密失败");
         var entries = parsed.Entries;
         var devId = DeviceIdentity.DeviceId();
-        if (!entries.Any(e => e.Type == 1 && e.Id == devId))
+        if (!entries.Any(e => e.Type == VaultFileFormat.EntryDevice && e.Id == devId))
             entries = VaultFileFormat.WithEntry(entries,
                 VaultFileFormat.DeviceEntry(vk, devId, DeviceIdentity.PublicKey()));
         Vault = ItemJson.DecodeVault(body) ?? VaultModel.Empty();
-        Session = new VaultSession(vk, parsed.KekSpec, parsed.Salt, entries, tw.Kek);
+        Session = new VaultSession(vk, parsed.KekSpec, parsed.Salt, entries, unwrapped.Kek);
         ClearAuthFailures();
         CacheVaultKey(vk);
         UnlockChoiceRequired = false;
@@ -637,7 +637,7 @@ public static class AppState
             if (signedIn == null) return new UnlockResult(false, true, "本机密钥已失效，请用账户密码解锁");
             return FinishUserUnlock(parsedUser, signedIn);
         }
-        var cached = SecureStore.Get("vault_key")?.Let(Primitives.Unb64);
+        var cached = SecureStore.Get(Secure.VaultKey)?.Let(Primitives.Unb64);
         if (cached == null)
             return new UnlockResult(false, true, "本机未缓存密钥，请用账户密码解锁一次");
         var vaultText = Files.ReadText(DataPaths.VaultFile);
@@ -652,7 +652,7 @@ public static class AppState
         var body = VaultFileFormat.DecryptBody(parsed, vk);
         if (body == null) return new UnlockResult(false, true, "解密失败");
         var devId = DeviceIdentity.DeviceId();
-        var entries = parsed.Entries.Any(e => e.Type == 1 && e.Id == devId)
+        var entries = parsed.Entries.Any(e => e.Type == VaultFileFormat.EntryDevice && e.Id == devId)
             ? parsed.Entries
             : VaultFileFormat.WithEntry(parsed.Entries,
                 VaultFileFormat.DeviceEntry(vk, devId, DeviceIdentity.PublicKey()));
@@ -679,8 +679,8 @@ public static class AppState
         if (salt.Length == 0 || wrapped.Length == 0) return new PinResult(false, "加密失败，请重试");
         // Salt, wrapped key and length are written in that order. If a later write fails, earlier
         // ones remain, but PinConfigured is not set.
-        if (!SecureStore.Put("pin_salt", salt) || !SecureStore.Put("pin_wrapped", wrapped)
-            || !SecureStore.Put("pin_len", pin.Length.ToString()))
+        if (!SecureStore.Put(Secure.PinSalt, salt) || !SecureStore.Put(Secure.PinWrapped, wrapped)
+            || !SecureStore.Put(Secure.PinLen, pin.Length.ToString()))
             return new PinResult(false, "本机安全存储写入失败，PIN 无法启用");
         PinConfigured = true;
         PinLength = pin.Length;
@@ -692,9 +692,9 @@ public static class AppState
 
     public static bool RemovePin()
     {
-        SecureStore.Remove("pin_salt");
-        SecureStore.Remove("pin_wrapped");
-        SecureStore.Remove("pin_len");
+        SecureStore.Remove(Secure.PinSalt);
+        SecureStore.Remove(Secure.PinWrapped);
+        SecureStore.Remove(Secure.PinLen);
         SettingsStore.Update(s => s.PinFailCount = 0);
         PinConfigured = false; PinLength = 0;
         Notifier.Raise();
@@ -708,8 +708,8 @@ public static class AppState
     public static UnlockResult UnlockWithPin(string pin)
     {
         if (!PinConfigured) return new UnlockResult(false, true, "本机没有设置 PIN");
-        var salt = SecureStore.Get("pin_salt");
-        var wrapped = SecureStore.Get("pin_wrapped");
+        var salt = SecureStore.Get(Secure.PinSalt);
+        var wrapped = SecureStore.Get(Secure.PinWrapped);
         if (salt == null || wrapped == null) return new UnlockResult(false, true, "PIN 数据异常，请用账户密码解锁");
         var vk = PinUnlock.Unwrap(pin, salt, wrapped);
         if (vk == null)
@@ -740,7 +740,7 @@ public static class AppState
         var body = VaultFileFormat.DecryptBody(parsed, vk);
         if (body == null) return new UnlockResult(false, true, "密钥已失效，请用账户密码解锁");
         var devId = DeviceIdentity.DeviceId();
-        var entries = parsed.Entries.Any(e => e.Type == 1 && e.Id == devId)
+        var entries = parsed.Entries.Any(e => e.Type == VaultFileFormat.EntryDevice && e.Id == devId)
             ? parsed.Entries
             : VaultFileFormat.WithEntry(parsed.Entries,
                 VaultFileFormat.DeviceEntry(vk, devId, DeviceIdentity.PublicKey()));
@@ -820,7 +820,7 @@ public static class AppState
         RequestPinPrompt();
     }
     private static bool HasPasswordSlot(UserFileFormat.ParsedUserFile? p) =>
-        p?.Entries.Any(e => e.Type == 0) == true;
+        p?.Entries.Any(e => e.Type == UserFileFormat.EntryPassword) == true;
 
     /// <summary>
     /// 在本机身份或云上身份文件上验证账户密码；成功则关闭门禁框。
@@ -843,8 +843,8 @@ public static class AppState
         try
         {
             var cb = SyncManager.Backends().FirstOrDefault(b => b.IsConfigured());
-            var cloudT = cb?.Get("user.pmu");
-            var cloud = cloudT != null ? UserFileFormat.Parse(cloudT) : null;
+            var cloudText = cb?.Get(IdentitySync.IdentityFile);
+            var cloud = cloudText != null ? UserFileFormat.Parse(cloudText) : null;
             if (HasPasswordSlot(cloud)
                 && (local == null || cloud!.UserId != local.UserId || cloud.Rev != local.Rev))
                 candidates.Add(cloud!);
@@ -859,9 +859,9 @@ public static class AppState
         }
 
         UserFileFormat.UserSession? opened = null;
-        foreach (var kv in candidates)
+        foreach (var candidate in candidates)
         {
-            opened = UserFileFormat.OpenWithMaster(kv, master, pepper);
+            opened = UserFileFormat.OpenWithMaster(candidate, master, pepper);
             if (opened != null) break;
         }
         if (opened == null) return "账户密码不正确，请重试";
@@ -870,7 +870,7 @@ public static class AppState
         if (pepper != null) CachePepper(pepper);
         // 本机身份还没有「密码槽 + 本机设备槽」时，用刚验证过的密码重写身份文件，补上本机槽。
         if (!(HasPasswordSlot(local)
-            && local!.Entries.Any(e => e.Type == 1 && e.Id == devId)))
+            && local!.Entries.Any(e => e.Type == UserFileFormat.EntryDevice && e.Id == devId)))
         {
             string? text = null;
             try
@@ -882,9 +882,9 @@ public static class AppState
             if (text != null && Files.WriteText(DataPaths.UserFile, text))
             {
                 MarkIdentityDirty();
-                var re = UserFileFormat.Parse(text);
-                UserSession = re != null
-                    ? (UserFileFormat.OpenWithMaster(re, master, pepper) ?? opened) : opened;
+                var reparsed = UserFileFormat.Parse(text);
+                UserSession = reparsed != null
+                    ? (UserFileFormat.OpenWithMaster(reparsed, master, pepper) ?? opened) : opened;
             }
             else UserSession = opened;
         }
@@ -897,13 +897,13 @@ public static class AppState
     /// <summary>解锁后把「密钥」缓存起来，之后改用指纹 / Hello / PIN 解锁</summary>
     private static void CacheVaultKey(byte[] vk)
     {
-        SecureStore.Put("vault_key", Primitives.B64(vk));
+        SecureStore.Put(Secure.VaultKey, Primitives.B64(vk));
         QuickUnlockAvailable = true;
     }
 
     private static void CachePepper(byte[] pepper)
     {
-        SecureStore.Put("user_pepper", Primitives.B64(pepper));
+        SecureStore.Put(Secure.Pepper, Primitives.B64(pepper));
     }
 
     /// <summary>本机登录身份有改动，尚待推送</summary>
@@ -930,7 +930,7 @@ public static class AppState
     public static void ClearQuickUnlock()
     {
         RemovePin();
-        SecureStore.Remove("vault_key");
+        SecureStore.Remove(Secure.VaultKey);
         QuickUnlockAvailable = false;
         SettingsStore.Update(s => { s.BiometricEnabled = false; });
     }
@@ -966,9 +966,9 @@ public static class AppState
             s.SyncEnabled = false; s.WebdavUrl = ""; s.WebdavUser = "";
             s.AccountFolder = ""; s.DeviceDowngraded = false;
         });
-        SecureStore.Remove("webdav_pass");
-        SecureStore.Remove("user_pepper");
-        SecureStore.Remove("vault_key");
+        SecureStore.Remove(Secure.WebdavPass);
+        SecureStore.Remove(Secure.Pepper);
+        SecureStore.Remove(Secure.VaultKey);
         TrustStore.Clear();
         PurgeLedger.Clear();
         if (notify) DemotedNotice = true;
@@ -1031,7 +1031,7 @@ public static class AppState
             if (us != null)
             {
                 var devId = DeviceIdentity.DeviceId();
-                var newEntries = us.Entries.Where(e => e.Type != 1 || e.Id != devId).ToList();
+                var newEntries = us.Entries.Where(e => e.Type != UserFileFormat.EntryDevice || e.Id != devId).ToList();
                 // If this device has no slot, nothing is rewritten or pushed.
                 if (newEntries.Count != us.Entries.Count)
                 {
@@ -1041,7 +1041,7 @@ public static class AppState
                     var newText = UserFileFormat.RewriteProfile(
                         new UserFileFormat.UserSession(us.UserId, us.Rev, us.UpdatedAt, us.Vk, us.Pepper,
                             us.KekSpec, us.Salt, newEntries, us.Profile, us.PasswordKek, us.WriterDeviceId),
-                        newProfile, devId, DeviceIdentity.PrivateKey()).Item1;
+                        newProfile, devId, DeviceIdentity.PrivateKey()).Blob;
                     // This device's file on the server is deleted only after the trimmed identity
                     // was pushed.
                     if (WebdavJoin.PushIdentityNow(newText))
@@ -1052,7 +1052,7 @@ public static class AppState
         catch (Exception) { } // 尽力而为
         var priorVk = Session?.Vk;
         // The key is wiped before the files are deleted, so it does not outlive the exit.
-        if (priorVk is not null) { MemoryExtensions.AsSpan(priorVk).Clear(); }
+        if (priorVk is not null) { priorVk.AsSpan().Clear(); }
         Session = null; UserSession = null;
         QuickUnlockAvailable = false;
         PendingRecoveryCode = "";
@@ -1067,11 +1067,11 @@ public static class AppState
         Files.Delete(DataPaths.AccountFile);
 
         RemovePin();
-        SecureStore.Remove("vault_key");
-        SecureStore.Remove("user_pepper");
-        SecureStore.Remove("master");
-        SecureStore.Remove("webdav_pass");
-        SecureStore.Remove("pending_recovery");
+        SecureStore.Remove(Secure.VaultKey);
+        SecureStore.Remove(Secure.Pepper);
+        SecureStore.Remove(Secure.Master);
+        SecureStore.Remove(Secure.WebdavPass);
+        SecureStore.Remove(Secure.PendingRecovery);
         TrustStore.Clear();
         PurgeLedger.Clear();
         MasterRotatedLocked = false;
@@ -1258,7 +1258,7 @@ public static class AppState
         if (string.IsNullOrEmpty(code)) return;
         // The in-memory code is cleared so it isn't shown on the account being returned to.
         PendingRecoveryCode = "";
-        try { SecureStore.Put("pending_recovery", code); }
+        try { SecureStore.Put(Secure.PendingRecovery, code); }
         catch (Exception) { }
     }
 
@@ -1282,14 +1282,14 @@ public static class AppState
     {
         // The stored code is shown only while the app is unlocked.
         if (Status != AppStatus.Unlocked) return "";
-        var code = SecureStore.Get("pending_recovery");
+        var code = SecureStore.Get(Secure.PendingRecovery);
         return !string.IsNullOrWhiteSpace(code) ? code : "";
     }
 
     public static void ConfirmStashedRecovery()
     {
-        if (SecureStore.Get("pending_recovery") != null)
-            SecureStore.Remove("pending_recovery");
+        if (SecureStore.Get(Secure.PendingRecovery) != null)
+            SecureStore.Remove(Secure.PendingRecovery);
     }
 
     public static void FinishAccountSetup()
@@ -1414,10 +1414,10 @@ public static class AppState
         var priv = DeviceIdentity.PrivateKey();
         var ensured = UserFileFormat.EnsureDeviceSlot(parsed, opened, devId, pub, priv,
             SettingsStore.Current.DeviceName, null, opened.Pepper ?? CachedPepper());
-        var ensuredUs = ensured?.Item2 ?? opened;
+        var ensuredUs = ensured?.Session ?? opened;
         // When no device slot had to be added, the identity is rewritten through ChangeMaster
         // instead, so a file is always written.
-        var userText = ensured?.Item1
+        var userText = ensured?.Blob
             ?? UserFileFormat.ChangeMaster(opened, master, pepper ?? UserFileFormat.RandomPepper(), devId, pub, priv);
         if (userText == null) return "写入用户文件失败";
         if (!Files.WriteText(DataPaths.UserFile, userText)) return "写入用户文件失败";
@@ -1450,7 +1450,7 @@ public static class AppState
         var rewrap = withNew == null && withPrior != null;
         if (vparsed != null && vault != null)
         {
-            var entries = vparsed.Entries.Any(e => e.Type == 1 && e.Id == devId)
+            var entries = vparsed.Entries.Any(e => e.Type == VaultFileFormat.EntryDevice && e.Id == devId)
                 ? vparsed.Entries
                 : VaultFileFormat.WithEntry(vparsed.Entries, VaultFileFormat.DeviceEntry(finalUs.Vk, devId, pub));
             var session = new VaultSession(finalUs.Vk, vparsed.KekSpec, vparsed.Salt, entries);
@@ -1502,7 +1502,7 @@ public static class AppState
     {
         var text = Files.ReadText(DataPaths.UserFile);
         var parsed = text == null ? null : UserFileFormat.Parse(text);
-        byte[]? pepper = SecureStore.Get("user_pepper")?.Let(Primitives.Unb64);
+        byte[]? pepper = SecureStore.Get(Secure.Pepper)?.Let(Primitives.Unb64);
         if (parsed == null || pepper == null) return null;
         return UserFileFormat.OpenWithMaster(parsed, master, pepper);
     }
@@ -1533,7 +1533,7 @@ public static class AppState
             if (UserFileFormat.DevicePepper(parsed) is { } shared)
                 return UserFileFormat.PepperToCode(shared);
         }
-        if (SecureStore.Get("user_pepper")?.Let(Primitives.Unb64) is { } cachedAlt)
+        if (SecureStore.Get(Secure.Pepper)?.Let(Primitives.Unb64) is { } cachedAlt)
             return UserFileFormat.PepperToCode(cachedAlt);
         return null;
     }
@@ -1552,7 +1552,7 @@ public static class AppState
         if (user == null) return false;
         // Only fills a missing password slot. An existing slot must be changed through
         // ChangeMaster instead.
-        if (user.Entries.Any(e => e.Type == 0)) return false;
+        if (user.Entries.Any(e => e.Type == UserFileFormat.EntryPassword)) return false;
         var pepper = user.Pepper;
         if (pepper == null) return false;
         var writerDev = DeviceIdentity.DeviceId();
@@ -1560,19 +1560,19 @@ public static class AppState
         var freshPepper = UserFileFormat.RandomPepper();
         // The session keeps the old pepper, while the new slot is written with freshPepper. The
         // recovery code shown afterwards comes from the fresh pepper.
-        var candidate2 = new UserFileFormat.UserSession(
+        var candidate = new UserFileFormat.UserSession(
             user.UserId, user.Rev, user.UpdatedAt, user.Vk, pepper,
             UserKdf.Default, Primitives.RandomBytes(16), user.Entries,
             WithTrusted(user.Profile), null, writerDev);
         var userText = UserFileFormat.ChangeMaster(
-            candidate2, newMaster, freshPepper, writerDev,
+            candidate, newMaster, freshPepper, writerDev,
             DeviceIdentity.PublicKey(), DeviceIdentity.PrivateKey());
         if (userText == null || !Files.WriteText(DataPaths.UserFile, userText)) return false;
         MarkIdentityDirty();
         var afterParse = UserFileFormat.Parse(userText);
         UserSession = afterParse != null
-            ? (UserFileFormat.OpenWithMaster(afterParse, newMaster, freshPepper) ?? candidate2)
-            : candidate2;
+            ? (UserFileFormat.OpenWithMaster(afterParse, newMaster, freshPepper) ?? candidate)
+            : candidate;
         CachePepper(freshPepper);
         PendingRecoveryCode = UserFileFormat.PepperToCode(freshPepper);
         return true;
@@ -1698,14 +1698,14 @@ public static class AppState
         MarkIdentityDirty();
         CachePepper(newPepper);
         CacheVaultKey(unlocked.Vk);
-        var re = UserFileFormat.Parse(userText);
+        var reparsed = UserFileFormat.Parse(userText);
         UserFileFormat.UserSession us;
-        if (re != null)
-            us = UserFileFormat.OpenWithMaster(re, newMaster, newPepper) ?? candidate;
+        if (reparsed != null)
+            us = UserFileFormat.OpenWithMaster(reparsed, newMaster, newPepper) ?? candidate;
         else us = candidate;
         PendingRecoveryCode = UserFileFormat.PepperToCode(newPepper);
         // The result of the unlock is not checked; the reset has already been written by then.
-        FinishUserUnlock(re ?? parsed, us);
+        FinishUserUnlock(reparsed ?? parsed, us);
         return null;
     }
 
@@ -1773,21 +1773,21 @@ public static class AppState
         if (text == null) return "库文件缺失";
         var parsed = VaultFileFormat.Parse(text);
         if (parsed == null) return "库文件读不出来";
-        var tw = VaultFileFormat.UnwrapWithMaster(parsed, master);
+        var unwrapped = VaultFileFormat.UnwrapWithMaster(parsed, master);
         // A password slot that yields no KEK is rejected like a wrong password.
-        if (tw == null || tw.Kek == null) return "账户密码不对";
-        var body = VaultFileFormat.DecryptBody(parsed, tw.Vk);
+        if (unwrapped == null || unwrapped.Kek == null) return "账户密码不对";
+        var body = VaultFileFormat.DecryptBody(parsed, unwrapped.Vk);
         if (body == null) return "库文件解不开";
         var newVk = Primitives.RandomBytes(32);
         var devId = DeviceIdentity.DeviceId();
         var entries = new List<KeyringEntry>
         {
-            VaultFileFormat.PasswordEntryWithKek(newVk, tw.Kek),
+            VaultFileFormat.PasswordEntryWithKek(newVk, unwrapped.Kek),
             VaultFileFormat.DeviceEntry(newVk, devId, DeviceIdentity.PublicKey()),
         };
         // The new keyring has the existing password slot re-wrapped around the new key plus this
         // device's slot. Other device slots are dropped.
-        var s = new VaultSession(newVk, parsed.KekSpec, parsed.Salt, entries, tw.Kek);
+        var s = new VaultSession(newVk, parsed.KekSpec, parsed.Salt, entries, unwrapped.Kek);
         if (!Files.WriteText(DataPaths.VaultFile, VaultFileFormat.Repack(s, body)))
             return "写入库文件失败";
         Session = s;
@@ -1955,7 +1955,7 @@ public static class AppState
                 list.AddRange(v.PwHistory);
             }
             // The history holds at most 5 entries, newest first.
-            v.PwHistory = list.Take(5).ToList();
+            v.PwHistory = list.Take(VaultModel.MaxPwHistory).ToList();
             v.PwSetAt = now;  // 当前密码的设置时间
             return v;
         }).ToList(), now);
@@ -2084,7 +2084,7 @@ public static class AppState
     /// Rev is carried over unchanged; only sync merging and MarkItemGeneration move it.
     /// </summary>
     private static Vault NewVault(List<VaultItem> items, long now) =>
-        new() { Schema = 2, Rev = Vault.Rev, UpdatedAt = now, DeviceName = Vault.DeviceName, Items = items };
+        new() { Schema = VaultModel.SchemaItems, Rev = Vault.Rev, UpdatedAt = now, DeviceName = Vault.DeviceName, Items = items };
 
     /// <summary>
     /// 回收站里的账户条目（删除后 30 天内、未被永久删除）。
@@ -2097,7 +2097,7 @@ public static class AppState
         // 2,592,000,000 ms is 30 days. Only child entries that are not platforms and were deleted
         // less than that long ago count as trash.
         return Vault.Items.Where(i => i.Deleted && i.ParentId != null && !VaultModel.IsPlatform(i)
-            && t - i.DeletedAt < 2_592_000_000L
+            && t - i.DeletedAt < VaultModel.TombstoneKeepMs
             && !purged.ContainsKey(i.Id)).ToList();
     }
 
@@ -2110,7 +2110,7 @@ public static class AppState
         var withAccounts = TrashAccounts(t).Select(i => i.ParentId).ToHashSet();
         return Vault.Items
             .Where(i => i.Deleted && VaultModel.IsPlatform(i)
-                     && t - i.DeletedAt < 2_592_000_000L
+                     && t - i.DeletedAt < VaultModel.TombstoneKeepMs
                      && !purged.ContainsKey(i.Id) && !withAccounts.Contains(i.Id))
             .OrderBy(i => i.SortKey).ToList();
     }
@@ -2122,7 +2122,7 @@ public static class AppState
         // An undecodable remote body changes nothing and reports zero changes.
         if (incoming == null) return 0;
         var (merged, changed) = VaultModel.MergeVaults(
-            VaultModel.PurgeTombstones(Vault, Time.NowMs(), 2_592_000_000L), incoming);
+            VaultModel.PurgeTombstones(Vault, Time.NowMs(), VaultModel.TombstoneKeepMs), incoming);
         Vault = merged; SaveVault();
         return changed;
     }
@@ -2136,7 +2136,7 @@ public static class AppState
         // Live items always take part. Deleted ones take part only for 30 days so other devices
         // learn of the deletion.
         return Vault.Items.Where(i => i.Deleted
-            ? t - i.DeletedAt < 2_592_000_000L
+            ? t - i.DeletedAt < VaultModel.TombstoneKeepMs
             : true).ToList();
     }
 
@@ -2146,7 +2146,7 @@ public static class AppState
         if (incoming.Count == 0) return 0;
         var now = Time.NowMs();
         var purged = PurgeLedger.Snapshot();
-        var merged = VaultModel.PurgeTombstones(Vault, now, 2_592_000_000L);
+        var merged = VaultModel.PurgeTombstones(Vault, now, VaultModel.TombstoneKeepMs);
         var byId = new Dictionary<string, VaultItem>();
         foreach (var i in merged.Items) byId[i.Id] = i;
 
@@ -2169,7 +2169,7 @@ public static class AppState
         }
         Vault = new Vault
         {
-            Schema = 2, Rev = merged.Rev + changed, UpdatedAt = Math.Max(merged.UpdatedAt, now),
+            Schema = VaultModel.SchemaItems, Rev = merged.Rev + changed, UpdatedAt = Math.Max(merged.UpdatedAt, now),
             DeviceName = merged.DeviceName,
             Items = byId.Values.OrderBy(i => i.SortKey).ToList(),
         };
@@ -2181,13 +2181,13 @@ public static class AppState
     public static void MarkItemGeneration()
     {
         // Runs once: after Schema ≥ 2 and Rev ≥ 2 this returns without saving.
-        if (Vault.Schema >= 2 && Vault.Rev > 1) return;
-        Vault = new Vault { Schema = 2, Rev = Math.Max(Vault.Rev, 2), UpdatedAt = Vault.UpdatedAt,
+        if (Vault.Schema >= VaultModel.SchemaItems && Vault.Rev > 1) return;
+        Vault = new Vault { Schema = VaultModel.SchemaItems, Rev = Math.Max(Vault.Rev, 2), UpdatedAt = Vault.UpdatedAt,
             DeviceName = Vault.DeviceName, Items = Vault.Items };
         SaveVault();
     }
     /// <summary>本机缓存的 pepper（null = 没有）</summary>
-    public static byte[]? CachedPepper() => Ext.Let(SecureStore.Get("user_pepper"), Primitives.Unb64);
+    public static byte[]? CachedPepper() => SecureStore.Get(Secure.Pepper)?.Let(Primitives.Unb64);
 
     /// <summary>接管一份已打开的身份会话，并同步名字、头像与信任设备</summary>
     public static void AdoptIdentity(UserFileFormat.UserSession sess)
@@ -2389,7 +2389,7 @@ public static class AppState
         var hadSession = UserSession != null;
         var us = UserSession ?? OpenTemporarySessionFromVk();
         if (us == null) return RevokeResult.Failed;
-        var newEntries = us.Entries.Where(e => e.Type != 1 || e.Id != deviceId).ToList();
+        var newEntries = us.Entries.Where(e => e.Type != UserFileFormat.EntryDevice || e.Id != deviceId).ToList();
         var listed = us.Profile.Devices.Any(d => d.DeviceId == deviceId);
         // Fails when the device has neither a slot nor a list entry.
         if (newEntries.Count == us.Entries.Count && !listed) return RevokeResult.Failed;
@@ -2438,10 +2438,10 @@ public static class AppState
         var pub = DeviceIdentity.PublicKey();
         var ensured = UserFileFormat.EnsureDeviceSlot(parsed, us, devId, pub, DeviceIdentity.PrivateKey(),
             SettingsStore.Current.DeviceName, null, us.Pepper ?? CachedPepper());
-        var finalUs = ensured?.Item2 ?? us;
+        var finalUs = ensured?.Session ?? us;
         // The identity file is written only if a slot had to be added; otherwise the session is
         // taken as it is.
-        if (ensured.HasValue && !Files.WriteText(DataPaths.UserFile, ensured.Value.Item1)) return false;
+        if (ensured.HasValue && !Files.WriteText(DataPaths.UserFile, ensured.Value.Blob)) return false;
         UserSession = finalUs;
         if (finalUs.Pepper != null) CachePepper(finalUs.Pepper);
         // KekSpec and salt come from the current vault session. The keyring keeps only this

@@ -80,7 +80,7 @@ public static class TestData
         // shape.
         return new Vault
         {
-            Schema = 2,
+            Schema = VaultModel.SchemaItems,
             Rev = 2,
             UpdatedAt = now,
             Items = items,
@@ -131,7 +131,7 @@ public static class TestData
         items.Add(Mk("tw-empty-platform", null, "空平台", true));
         // The parent id matches no item in this vault, which is what makes this account an orphan.
         items.Add(Mk("tw-orphan",        "tw-no-such-platform", "孤儿账号", true));
-        return new Vault { Schema = 2, Rev = 2, UpdatedAt = now, Items = items };
+        return new Vault { Schema = VaultModel.SchemaItems, Rev = 2, UpdatedAt = now, Items = items };
     }
 
     // 常见平台：平台名、官网域名、账号形态

@@ -33,7 +33,7 @@ namespace RalriNor.Core.State
         {
             public ParsedUserFile(string userId, long rev, long updatedAt, string writerDeviceId,
                 KekSpec kekSpec, byte[] salt, List<UserEntry> entries,
-                byte[] bodyIv, byte[] body, byte[] signature, byte[] signedBytes, byte[] rawAll)
+                byte[] bodyIv, byte[] body, byte[] signature, byte[] signedBytes, byte[] rawUpToSignature)
             {
                 UserId = userId;
                 Rev = rev;
@@ -46,7 +46,7 @@ namespace RalriNor.Core.State
                 Body = body;
                 Signature = signature;
                 SignedBytes = signedBytes;
-                RawUpToSignature = rawAll;
+                RawUpToSignature = rawUpToSignature;
             }
 
             public string UserId { get; }
@@ -103,7 +103,7 @@ namespace RalriNor.Core.State
         public const int EntryDevice = 1;
         public const int EntryRecovery = 2;
 
-        private const int DeviceSlotVkOnly = 32;
+        private const int KeyLen = 32;
         private static readonly byte[] MagicBytes = Encoding.UTF8.GetBytes(UserMagic);
         private const string B32 = "ABCDEFGHIJKLMNOPQRSTUVWXYZ234567";
 
@@ -111,7 +111,7 @@ namespace RalriNor.Core.State
             => Bits.HexOf(Crypto.Primitives.RandomBytes(16));
 
         public static byte[] RandomPepper()
-            => Crypto.Primitives.RandomBytes(DeviceSlotVkOnly);
+            => Crypto.Primitives.RandomBytes(KeyLen);
 
         public static string PepperToCode(byte[] pepper)
         {
@@ -151,7 +151,7 @@ namespace RalriNor.Core.State
             if (clean.Length != 52)
                 return null;
 
-            var bytes = new List<byte>(DeviceSlotVkOnly);
+            var bytes = new List<byte>(KeyLen);
             var bits = 0;
             var value = 0;
             foreach (var ch in clean)
@@ -169,7 +169,7 @@ namespace RalriNor.Core.State
                     bytes.Add((byte)((value >> bits) & 0xff));
                 }
             }
-            return bytes.Count == DeviceSlotVkOnly ? bytes.ToArray() : null;
+            return bytes.Count == KeyLen ? bytes.ToArray() : null;
         }
 
         public static byte[] DeriveUserKek(string master, byte[] salt, KekSpec spec)
@@ -217,7 +217,7 @@ namespace RalriNor.Core.State
             var memKb = 0; int iterations = 0, parallelism = 0;
             // Tag 1 carries Argon2id memory, iterations and parallelism; any other tag carries no
             // parameters and is left to KekSpec.FromHeader to accept or reject.
-            if (kekTag == 1)
+            if (kekTag == KekSpec.Argon2Tag)
             {
                 if (c + 6 > all.Length)
                     return null;
@@ -406,7 +406,7 @@ namespace RalriNor.Core.State
                 var bytes = Crypto.Primitives.Unb64(profile.Pepper);
                 // A stored pepper is used only if it decodes to exactly 32 bytes; otherwise the
                 // caller's fallback is copied so the session never shares the caller's array.
-                if (bytes is { Length: DeviceSlotVkOnly })
+                if (bytes is { Length: KeyLen })
                     return bytes;
             }
             return fallback is null ? null : (byte[])fallback.Clone();
@@ -429,7 +429,7 @@ namespace RalriNor.Core.State
             spec ??= UserKdf.Default;
             var userId = RandomUserId();
             var pepper = RandomPepper();
-            var vk = Crypto.Primitives.RandomBytes(DeviceSlotVkOnly);
+            var vk = Crypto.Primitives.RandomBytes(KeyLen);
             var salt = Crypto.Primitives.RandomBytes(16);
             var ts = now ?? Time.NowMs();
             var kek = DeriveUserKek(master, salt, spec);
@@ -547,7 +547,7 @@ namespace RalriNor.Core.State
             if (vk is null)
                 return null;
             // Anything but a 32-byte vault key is refused, even if the sealed slot opened.
-            if (vk.Length != DeviceSlotVkOnly)
+            if (vk.Length != KeyLen)
                 return null;
 
             var profile = DecryptProfile(parsed, vk);

@@ -102,7 +102,7 @@ public static class AccountMigrate
             var box = Box();
             if (box is null) return new Preflight(Slot.Error, "WebDAV 还没配齐：地址、账号、网盘密码三样都要填");
 
-            var ident = box.Get("user.pmu");
+            var ident = box.Get(IdentitySync.IdentityFile);
             if (string.IsNullOrWhiteSpace(ident))
             {
                 var count = SafeList(box, "items").Count + SafeList(box, "trash").Count;
@@ -148,7 +148,7 @@ public static class AccountMigrate
         var box = Box();
         if (box is null) return new RemoteCheck(false, false, "网盘通道不可用，请返回重填");
 
-        var ident = box.Get("user.pmu");
+        var ident = box.Get(IdentitySync.IdentityFile);
         if (string.IsNullOrWhiteSpace(ident)) return new RemoteCheck(false, false, "读不到云端的账户身份");
 
         var parsed = TryParse(ident);
@@ -194,8 +194,8 @@ public static class AccountMigrate
                 // When an id appears in both items and trash, the newer timestamp wins, and its
                 // bucket is used to fetch the blob. With equal timestamps the first bucket seen,
                 // items, is kept.
-                if (!remote.TryGetValue(split.Value.Item1, out var cur) || split.Value.Item2 > cur.updatedAt)
-                    remote[split.Value.Item1] = (split.Value.Item2, bucket);
+                if (!remote.TryGetValue(split.Value.itemId, out var cur) || split.Value.updatedAt > cur.updatedAt)
+                    remote[split.Value.itemId] = (split.Value.updatedAt, bucket);
             }
 
         var local = new Dictionary<string, VaultItem>();
@@ -270,7 +270,7 @@ public static class AccountMigrate
             WebdavJoin.ScanAccounts();
             var box = Box() ?? throw new Exception("WebDAV 还没配齐：地址、账号、网盘密码三样都要填");
 
-            var cloudIdent = box.Get("user.pmu");
+            var cloudIdent = box.Get(IdentitySync.IdentityFile);
             if (!string.IsNullOrEmpty(cloudIdent))
             {
                 var cloud = TryParse(cloudIdent);
@@ -315,7 +315,7 @@ public static class AccountMigrate
             // Success is judged by reading the identity back from the drive, not by the sync
             // result. If the identity is not this user's after the upload, the migration is rolled
             // back.
-            var again = TryParse(box.Get("user.pmu") ?? "");
+            var again = TryParse(box.Get(IdentitySync.IdentityFile) ?? "");
             if (again is null || again.UserId != localParsed.UserId)
             {
                 // 配齐了 WebDAV 却没传上去：退回本地账户
@@ -453,10 +453,10 @@ public static class AccountMigrate
 
         var next = data.Clone();
         next.AccountCode = newCode;
-        var (json, after) = UserFileFormat.RewriteProfile(session, next, DeviceIdentity.DeviceId(), DeviceIdentity.PrivateKey());
+        var (blob, after) = UserFileFormat.RewriteProfile(session, next, DeviceIdentity.DeviceId(), DeviceIdentity.PrivateKey());
         // The identity file is rewritten before the directory is moved. If the move then fails,
         // the old file is written back, so nothing carries the new code.
-        if (!Files.WriteText(DataPaths.UserFile, json)) return new Result(false, "改写账户身份失败");
+        if (!Files.WriteText(DataPaths.UserFile, blob)) return new Result(false, "改写账户身份失败");
 
         // 把本地账户目录搬到新代码下
         string oldDir = DataPaths.AccountDirOf(old), newDir = DataPaths.AccountDirOf(newCode);
@@ -505,7 +505,7 @@ public static class AccountMigrate
         if (session is null) return LeaveResult.Failed;
         // Only this device's Type 1 entry is dropped. Entries of other types with the same id are
         // kept.
-        var entries = session.Entries.Where(e => e.Type != 1 || e.Id != devId).ToList();   //设备项 = Type 1
+        var entries = session.Entries.Where(e => e.Type != UserFileFormat.EntryDevice || e.Id != devId).ToList();   //设备项 = Type 1
         var data = session.Profile.Clone();
         data.Devices.RemoveAll(d => d.DeviceId == devId);
         data.RemovedDevices = DeviceListMerge.WithRemoved(data.RemovedDevices, devId, Time.NowMs());
@@ -515,7 +515,7 @@ public static class AccountMigrate
             return LeaveResult.Nothing;                     //本来就不在列表里
         var before = new UserFileFormat.UserSession(session.UserId, session.Rev, session.UpdatedAt, session.Vk, session.Pepper, session.KekSpec, session.Salt, entries, session.Profile, session.PasswordKek, session.WriterDeviceId);
         // 云端身份没推上：不删设备文件
-        if (!WebdavJoin.PushIdentityNow(UserFileFormat.RewriteProfile(before, data, devId, DeviceIdentity.PrivateKey()).Item1))
+        if (!WebdavJoin.PushIdentityNow(UserFileFormat.RewriteProfile(before, data, devId, DeviceIdentity.PrivateKey()).Blob))
             return LeaveResult.Failed;
         // The device file is deleted only after the rewritten identity is accepted, so a failed
         // push never leaves the identity listing a device whose file is gone.
@@ -531,7 +531,7 @@ public static class AccountMigrate
         if (bad is not null) return new Result(false, bad);
         SyncManager.BeginAccountSwitch();
         LeaveResult leave;
-        string? box;
+        string? rotateError;
         try
         {
             // A failure to leave the device list does not stop the switch to local; it is only
@@ -539,12 +539,12 @@ public static class AccountMigrate
             try { leave = LeaveDeviceList(); } catch (Exception) { leave = LeaveResult.Failed; }
             // A non-null value is an error text. The account still becomes local, and the text is
             // added to the note.
-            box = AppState.RotateLocalVaultKey(master);
+            rotateError = AppState.RotateLocalVaultKey(master);
             ForgetCloudConfig();
         }
         finally { SyncManager.EndAccountSwitch(); }
         var note = leave == LeaveResult.Failed ? "账户已在本地。网盘上这台设备的记录没能摘掉（连不上），可以在别的设备上把它移除。" : "";
-        if (box is not null) note = (note.Length > 0 ? note + " " : "") + "本机密钥没能更换（" + box + "）。";
+        if (rotateError is not null) note = (note.Length > 0 ? note + " " : "") + "本机密钥没能更换（" + rotateError + "）。";
         return new Result(true, note);
     }
 
@@ -553,7 +553,7 @@ public static class AccountMigrate
     public static void ForgetCloudConfig()
     {
         SettingsStore.Update(s => { s.WebdavUrl = ""; s.WebdavUser = ""; s.SyncEnabled = false; s.LastSyncAt = 0; });
-        SecureStore.Remove("webdav_pass");
+        SecureStore.Remove(Secure.WebdavPass);
     }
 
     private static UserFileFormat.ParsedUserFile? TryParse(string text)

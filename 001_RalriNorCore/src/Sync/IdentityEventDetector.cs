@@ -27,7 +27,7 @@ public static class IdentityEventDetector
         try
         {
             var local = SafeParse(Files.ReadText(DataPaths.UserFile));
-            var remote = SafeParse(box.Get("user.pmu"));
+            var remote = SafeParse(box.Get(IdentitySync.IdentityFile));
             // With no readable cloud copy there is nothing to compare, so no event is raised.
             if (remote is null) return IdentityEvent.None;
 
@@ -44,11 +44,11 @@ public static class IdentityEventDetector
                 var known = SettingsStore.Current.CloudSalt;
                 // Only raise when this is a real, new master-password rotation, never
                 // a transient cloud salt / user file mismatch.
-                bool consistentWithCache = known.Length > 0 && Primitives.B64(remote.Salt) != known;
+                bool cloudSaltChanged = known.Length > 0 && Primitives.B64(remote.Salt) != known;
                 bool localDirty = SettingsStore.Current.IdentityDirty;
                 // A salt difference while local identity edits are still unpushed is ignored
                 // unless the cache confirms the cloud moved on its own.
-                if (consistentWithCache || !localDirty)
+                if (cloudSaltChanged || !localDirty)
                 {
                     if (DataPaths.AccountCode != account) return IdentityEvent.None;
                     AppState.MarkMasterRotated();

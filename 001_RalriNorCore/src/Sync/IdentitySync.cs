@@ -88,12 +88,12 @@ public static class IdentitySync
         // device.
         if (remote.UserId != local.UserId) return false;
         if (local.Rev >= remote.Rev) return false;
-        // R1/H4: the writer must verify against a key THIS device already TOFU-pinned for it, or
+        // The writer must verify against a key THIS device already TOFU-pinned for it, or
         // one already present in this device's own identity file. Never against the remote file's
         // self-described '_devices' — a key that travels with the file proves nothing about who
         // really wrote it.
         foreach (var e in remote.Entries)
-            if (e.Type == 1 && e.Id == DeviceIdentity.DeviceId()) return false;
+            if (e.Type == UserFileFormat.EntryDevice && e.Id == DeviceIdentity.DeviceId()) return false;
         byte[]? trustedPub = TrustStore.PublicKeyOf(remote.WriterDeviceId);
         if (trustedPub is null)
         {
@@ -110,7 +110,7 @@ public static class IdentitySync
     {
         var profile = UserFileFormat.OpenProfile(parsed, vk);
         if (profile is null) return false;
-        // R1/H4: a writer is trusted via a key this device already pinned for it
+        // A writer is trusted via a key this device already pinned for it
         // (trustedPub), or via the writer's own record inside the profile it would adopt.
         byte[]? trustedPub = TrustStore.PublicKeyOf(parsed.WriterDeviceId);
         // A pinned key decides alone: the profile's own record is tried only for a writer with none.

@@ -53,8 +53,8 @@ public static class ItemSync {
         // 1) 列出云上两个目录里的全部副本。
         var remote = new Dictionary<string, Versions>();
         foreach (string dir in new[] { "items", "trash" }) {
-            foreach (string base36 in box.List(dir)) {
-                var parsed = ItemNaming.ParseName(base36);
+            foreach (string fileName in box.List(dir)) {
+                var parsed = ItemNaming.ParseName(fileName);
                 // Names that ItemNaming cannot parse are ignored, not deleted, so foreign files in
                 // the folders survive.
                 if (parsed == null) continue;
@@ -143,13 +143,13 @@ public static class ItemSync {
             return new Round(0, 0, 0, 0, false, 0, legacySkip, identityNote);
         }
 
-        int merged0 = AppState.ApplySyncItems(merged);
+        int mergedCount = AppState.ApplySyncItems(merged);
 
         // 拉取全部成功时才修补孤儿子条目，修补过的条目一并上传。
         if (unreadable == 0 && merged.Count == pull.Count) {
-            foreach (string orphanPid in AppState.HealOrphanChildren(now)) {
-                var pl = AppState.Vault.Items.FirstOrDefault(i => i.Id == orphanPid);
-                if (pl != null) push.Add((ItemCrypto.ItemIdHash(vk, orphanPid), pl));
+            foreach (string orphanId in AppState.HealOrphanChildren(now)) {
+                var item = AppState.Vault.Items.FirstOrDefault(i => i.Id == orphanId);
+                if (item != null) push.Add((ItemCrypto.ItemIdHash(vk, orphanId), item));
             }
         }
         // Items that don't decrypt may mean the vault key was rotated elsewhere: when this device
@@ -157,17 +157,17 @@ public static class ItemSync {
         // retries with the new key.
         if (unreadable > 0 && IdentitySync.ReadoptRotatedKey(box)
             && AppState.Session?.Vk is { } rotated && !rotated.SequenceEqual(vk))
-            return new Round(merged0, 0, 0, 0, legacyMigrated, unreadable, legacySkip, identityNote);
+            return new Round(mergedCount, 0, 0, 0, legacyMigrated, unreadable, legacySkip, identityNote);
         // The newest changes go first, so a partial upload keeps the most recent edits.
         push.Sort((x, y) => y.loc.UpdatedAt.CompareTo(x.loc.UpdatedAt));
         var nowLocal = new Dictionary<string, VaultItem>();
         foreach (var it in AppState.ItemsForSync(now)) nowLocal[ItemCrypto.ItemIdHash(vk, it.Id)] = it;
         // An item merged away during the pull drops out of the snapshot and is no longer pushed.
-        var push2 = push.Where(p => nowLocal.ContainsKey(p.id)).ToList();   // 可能刚被拉下来删掉
+        var toPush = push.Where(p => nowLocal.ContainsKey(p.id)).ToList();   // 可能刚被拉下来删掉
 
         // 5) 推：上传时重读本机快照，用重读到的版本决定上哪个目录、文件名带哪个时间戳。
         var pushEnc = new List<(string id, string path, string json)>();
-        foreach (var (itemId, _) in push2) {
+        foreach (var (itemId, _) in toPush) {
             var loc = nowLocal[itemId];
             // The timestamp comes from the reread snapshot, not the earlier plan. A pull may have
             // advanced UpdatedAt.
@@ -209,14 +209,14 @@ public static class ItemSync {
         foreach (var (itemId, v) in remote) {
             // This only looks at the winning copy. Example: now − Ts = 31 days = 2,678,400,000 ms,
             // which exceeds the 2,592,000,000 ms limit, so the tombstone is removed.
-            if (v.Dir == "trash" && now - v.Ts > 30L * 24 * 3600 * 1000) {
+            if (v.Dir == "trash" && now - v.Ts > VaultModel.TombstoneKeepMs) {
                 TryDel(box, "trash/" + ItemNaming.FileName(itemId, v.Ts));
                 swept++;
             }
         }
 
         // 有变动才重写设备清单。
-        if (put > 0 || merged0 > 0 || swept > 0) {
+        if (put > 0 || mergedCount > 0 || swept > 0) {
             try { box.PutManifest(ManifestJson()); }
             catch { /* 清单写失败不影响本轮结果 */ }
         }
@@ -224,7 +224,7 @@ public static class ItemSync {
         AppState.MarkItemGeneration();
         // Queued is the number of push candidates not confirmed uploaded. When put equals the
         // count, it is 0.
-        return new Round(merged0, put, Math.Max(0, push2.Count - put), swept,
+        return new Round(mergedCount, put, Math.Max(0, toPush.Count - put), swept,
             legacyMigrated, unreadable, legacySkip, identityNote);
     }
 
@@ -278,9 +278,9 @@ public static class ItemSync {
     private static string ManifestJson() {
         var items = AppState.Vault.Items;
         return Json.Of(new DeviceManifest {
-            Device = RalriNor.Core.Crypto.DeviceIdentity.DeviceId(),
-            Name = string.IsNullOrWhiteSpace(RalriNor.Core.State.SettingsStore.Current.DeviceName)
-                ? "未命名设备" : RalriNor.Core.State.SettingsStore.Current.DeviceName,
+            Device = DeviceIdentity.DeviceId(),
+            Name = string.IsNullOrWhiteSpace(SettingsStore.Current.DeviceName)
+                ? "未命名设备" : SettingsStore.Current.DeviceName,
             At = items.Count == 0 ? 0L : items.Max(i => i.UpdatedAt),
             Live = VaultModel.Live(AppState.Vault).Count,
             Trashed = items.Count(i => i.Deleted),
@@ -302,9 +302,9 @@ public static class ItemSync {
             case SyncEnvelopeCrypto.Check.Ok ok:
                 var parsed = VaultFileFormat.Parse(ok.Env.Blob);
                 if (parsed == null) return "";
-                string? doc1 = VaultFileFormat.DecryptBody(parsed, vk);
-                if (doc1 == null) return "skip:云端旧库用本机库密钥解不开，已跳过（库不是同一个）";
-                AppState.ApplyMergedRemote(doc1);
+                string? signedBody = VaultFileFormat.DecryptBody(parsed, vk);
+                if (signedBody == null) return "skip:云端旧库用本机库密钥解不开，已跳过（库不是同一个）";
+                AppState.ApplyMergedRemote(signedBody);
                 // Only signed envelopes mark the sender as synced. Bare legacy files have no
                 // device to credit.
                 TrustStore.MarkSynced(ok.Env.Device);
@@ -312,16 +312,16 @@ public static class ItemSync {
             case SyncEnvelopeCrypto.Check.Untrusted u:
                 // An unnamed device is shown by at most the first 6 characters of its id. Shorter
                 // ids are shown whole.
-                return "skip:云端旧库来自未配对设备「" + (string.IsNullOrWhiteSpace(u.Name) ? u.DeviceId[..System.Math.Min(6, u.DeviceId.Length)] : u.Name) + "」，已跳过（不影响条目同步）";
+                return "skip:云端旧库来自未配对设备「" + (string.IsNullOrWhiteSpace(u.Name) ? u.DeviceId[..Math.Min(6, u.DeviceId.Length)] : u.Name) + "」，已跳过（不影响条目同步）";
             case SyncEnvelopeCrypto.Check.BadSignature:
                 return "skip:云端旧库签名校验失败，已跳过（不影响条目同步）";
             // NotEnvelope falls here, and the raw text is treated as an unsigned old vault file.
             default:
-                var parsed0 = VaultFileFormat.Parse(text);
-                if (parsed0 == null) return "";
-                string? doc2 = VaultFileFormat.DecryptBody(parsed0, vk);
-                if (doc2 == null) return "skip:云端旧库用本机库密钥解不开，已跳过（库不是同一个）";
-                AppState.ApplyMergedRemote(doc2);
+                var bareParsed = VaultFileFormat.Parse(text);
+                if (bareParsed == null) return "";
+                string? bareBody = VaultFileFormat.DecryptBody(bareParsed, vk);
+                if (bareBody == null) return "skip:云端旧库用本机库密钥解不开，已跳过（库不是同一个）";
+                AppState.ApplyMergedRemote(bareBody);
                 return "migrated";
         }
     }

@@ -32,7 +32,7 @@ public static class WebDavBox
     {
         var s = SettingsStore.Current;
         return s.WebdavUrl.Trim().Length > 0 && s.WebdavUser.Trim().Length > 0
-            && !string.IsNullOrEmpty(SecureStore.Get("webdav_pass")) && !InsecureBlocked();
+            && !string.IsNullOrEmpty(SecureStore.Get(Secure.WebdavPass)) && !InsecureBlocked();
     }
 
     /// <summary>地址是 http:// 而没开「允许明文连接」。</summary>
@@ -173,7 +173,7 @@ public static class WebDavBox
             throw new InvalidOperationException("地址是 http://：先打开「允许明文连接」，否则程序不会发出任何数据");
         var s = SettingsStore.Current;
         var req = new HttpRequestMessage(method, url) { Content = content };
-        var token = Convert.ToBase64String(Encoding.UTF8.GetBytes(s.WebdavUser.Trim() + ":" + (SecureStore.Get("webdav_pass") ?? "")));
+        var token = Convert.ToBase64String(Encoding.UTF8.GetBytes(s.WebdavUser.Trim() + ":" + (SecureStore.Get(Secure.WebdavPass) ?? "")));
         req.Headers.Authorization = new AuthenticationHeaderValue("Basic", token);
         if (depth != null) req.Headers.Add("Depth", depth);
         try { return Http.Send(req); }

@@ -58,7 +58,7 @@ public static class WebdavJoin
     {
         SettingsStore.Update(s => { s.WebdavUrl = url.Trim(); s.WebdavUser = user.Trim(); s.SyncEnabled = true; });
         // An empty password keeps the stored one and leaves it unchanged.
-        if (pass.Length > 0) SecureStore.Put("webdav_pass", pass);
+        if (pass.Length > 0) SecureStore.Put(Secure.WebdavPass, pass);
     }
 
     public static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string, string>> ScanAccounts()
@@ -81,7 +81,7 @@ public static class WebdavJoin
         var box = CloudBox();
         if (box is null) return ProbeResult.Error;
         string? text;
-        try { text = box.Get("user.pmu"); }
+        try { text = box.Get(IdentitySync.IdentityFile); }
         catch { return ProbeResult.Error; }
 
         if (string.IsNullOrEmpty(text)) return ProbeResult.Empty;
@@ -89,7 +89,7 @@ public static class WebdavJoin
         if (f is null) return ProbeResult.Unreadable;
         // An entry of Type 0 counts as an identity; a parsed file with none is reported separately
         // from an empty or unparsable one.
-        return f.Entries.Any(e => e.Type == 0)
+        return f.Entries.Any(e => e.Type == UserFileFormat.EntryPassword)
             ? ProbeResult.HasIdentity
             : ProbeResult.NoPasswordSlot;
     }
@@ -104,11 +104,11 @@ public static class WebdavJoin
         try
         {
             var box = CloudBox();
-            var text = box is null ? null : TryGet(box, "user.pmu");
+            var text = box is null ? null : TryGet(box, IdentitySync.IdentityFile);
             var f = text is null ? null : SafeParse(text);
             // True only when the file parses and has no Type 2 entry; a parsed file with no
             // entries at all also yields true.
-            return f is not null && f.Entries.All(e => e.Type != 2);
+            return f is not null && f.Entries.All(e => e.Type != UserFileFormat.EntryRecovery);
         }
         finally { SettingsStore.Update(s => s.AccountFolder = original); }
     }
@@ -167,7 +167,7 @@ public static class WebdavJoin
         {
             var mine = Files.ReadText(DataPaths.UserFile);
             // The push is best effort; a failed upload does not fail the join.
-            if (mine is not null) Try(() => box.Put("user.pmu", mine));
+            if (mine is not null) Try(() => box.Put(IdentitySync.IdentityFile, mine));
         }
         AppState.ClearReauthGate();
         SyncManager.SyncNowBlocking(); // 接入成功后立刻同步一次
@@ -213,7 +213,7 @@ public static class WebdavJoin
         }
         catch { /* 枚举失败时只试给定的代码 */ }
 
-        string? netErr = null, magicErr = null, parseErr = null;
+        string? netErr = null, openErr = null, parseErr = null;
         bool wrongCode = false, anyRead = false;
         foreach (var folder in order)
         {
@@ -223,7 +223,7 @@ public static class WebdavJoin
             var target = CloudBox()
                 ?? throw new IdentityAccessError("网盘还没连上：地址 / 账号 / 网盘密码缺一样，或 http 地址没开「允许明文连接」");
             string? text;
-            try { text = target.Get("user.pmu"); }
+            try { text = target.Get(IdentitySync.IdentityFile); }
             catch (System.Exception e) { netErr ??= e.Message; continue; }
             if (string.IsNullOrEmpty(text)) continue;
 
@@ -232,11 +232,11 @@ public static class WebdavJoin
             anyRead = true;
             UserFileFormat.UserSession? u;
             try { u = UserFileFormat.OpenWithMaster(f, master, pepper); }
-            catch (System.Exception e) { magicErr ??= e.Message; continue; }
+            catch (System.Exception e) { openErr ??= e.Message; continue; }
             if (u is null) continue;
-            var loweredCode = u.Profile.AccountCode;
-            if (code.Length > 0 && loweredCode.Length > 0 &&
-                loweredCode != code) { wrongCode = true; continue; }
+            var profileCode = u.Profile.AccountCode;
+            if (code.Length > 0 && profileCode.Length > 0 &&
+                profileCode != code) { wrongCode = true; continue; }
             return (folder, f, u);
         }
         // Read and parse errors are reported only when no folder yielded a readable file;
@@ -245,7 +245,7 @@ public static class WebdavJoin
             throw new IdentityAccessError("这个账户代码和密码都对，但网盘上那份身份属于别的账户代码，请核对 8 位代码");
         if (!anyRead && netErr is not null) throw new IdentityAccessError("网盘读取失败：" + netErr);
         if (!anyRead && parseErr is not null) throw new IdentityAccessError("网盘上的账户文件读不出来：" + parseErr);
-        if (!anyRead && magicErr is not null) throw new IdentityAccessError("本机无法解开账户文件：" + magicErr);
+        if (!anyRead && openErr is not null) throw new IdentityAccessError("本机无法解开账户文件：" + openErr);
         return null;
     }
 
@@ -271,7 +271,7 @@ public static class WebdavJoin
     {
         var box = CloudBox();
         if (box is null) return false;
-        try { return box.Put("user.pmu", blob); }
+        try { return box.Put(IdentitySync.IdentityFile, blob); }
         catch { return false; }
     }
 
