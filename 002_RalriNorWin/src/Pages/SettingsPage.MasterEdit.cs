@@ -31,15 +31,15 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
     private Microsoft.UI.Xaml.DispatcherTimer? reset;
 
     private bool AccountMasterEditing;
-    private async void BeginMasterEdit(string open)
+    private async void BeginMasterEdit(string mode)
     {
         if (AccountMasterEditing) return;   // 防重入：避免叠出两个并发对话框、改主口令
         AccountMasterEditing = true;
         var bar = new StrengthBar();
         var busy = false;
-        // An empty or null open means no password exists yet: the dialog sets one and hides the
+        // An empty or null mode means no password exists yet: the dialog sets one and hides the
         // old-password row; otherwise it changes the existing one.
-        bool setting = string.IsNullOrEmpty(open);
+        bool setting = string.IsNullOrEmpty(mode);
         var oldF = new SecretField { Width = 280 };
         var newF = new SecretField { Width = 280 };
         newF.Edited += v => bar.Show(v);
@@ -63,17 +63,17 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
             // The button and Enter in either field all call Submit, so this flag drops repeat
             // submits while a save or change is still awaited.
             if (busy) return;
-            string a = newF.Value;
+            string newPw = newF.Value;
             // Policy and confirmation are checked before busy is set, so a rejected entry never
             // starts a save and the button text stays unchanged.
-            string? why = PasswordStrength.PolicyError(a);
+            string? why = PasswordStrength.PolicyError(newPw);
             if (why != null) { Err(why); return; }
-            if (a != confirmF.Value) { Err("两次输入的账户密码不一致"); return; }
+            if (newPw != confirmF.Value) { Err("两次输入的账户密码不一致"); return; }
             busy = true;
             dlg.PrimaryButtonText = "正在验证…";
             bool ok = setting
-                ? await AppState.SetMasterPasswordAsync(a)
-                : await AppState.ChangeMasterAsync(oldF.Value, a);
+                ? await AppState.SetMasterPasswordAsync(newPw)
+                : await AppState.ChangeMasterAsync(oldF.Value, newPw);
             busy = false;
             dlg.PrimaryButtonText = setting ? "保存" : "更改";
             if (ok) dlg.Hide();

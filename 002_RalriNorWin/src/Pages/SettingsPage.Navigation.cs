@@ -199,7 +199,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
         if (id == "migrate") ResetMigrate();        // 同一道理，进页时把上一轮的表单清干净
         Render();
         SyncCrumbs();
-        ((MainWindow)App.Root)?.PlayInner(this, forward: true);
+        App.Root?.PlayInner(this, forward: true);
     }
 
     private void Pop()
@@ -213,7 +213,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
         if (wasMigrate) LeaveMigrate();
         Render();
         SyncCrumbs();
-        ((MainWindow)App.Root)?.PlayInner(this, forward: false);
+        App.Root?.PlayInner(this, forward: false);
     }
 
     public bool CanPop => _stack.Count > 1;
@@ -295,10 +295,10 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
     private void OnPinSave(object sender, RoutedEventArgs e) => SavePinAsync();
 
     // ---------- 面包屑与就地刷新 ----------
-    private static void SyncCrumbs() => ((MainWindow)App.Root)?.RebuildCrumbs();
+    private static void SyncCrumbs() => App.Root?.RebuildCrumbs();
 
-    private static void ShellTheme() => ((MainWindow)App.Root)?.ApplyTheme();
-    private static void ShellBackdrop() => ((MainWindow)App.Root)?.ApplyBackdrop();
+    private static void ShellTheme() => App.Root?.ApplyTheme();
+    private static void ShellBackdrop() => App.Root?.ApplyBackdrop();
 
     public void RefreshState()
     {

@@ -27,7 +27,7 @@ public sealed partial class SettingsPage : Page, ICrumbProvider, IStateAware, IP
         var plat = AppState.Vault.Items.FirstOrDefault(i => i.Id == _trashPlatformId);
         // The platform-level actions show only while the deleted platform is within 2592000000 ms
         // (30 days of 86,400,000 ms) of its deletion and has no entry in the purge ledger.
-        var inWin = plat is { Deleted: true } && Time.NowMs() - plat.DeletedAt < 2592000000L &&
+        var inWin = plat is { Deleted: true } && Time.NowMs() - plat.DeletedAt < VaultModel.TombstoneKeepMs &&
             !PurgeLedger.Snapshot().ContainsKey(plat.Id);
         // When neither accounts nor the platform remain, the page leaves itself only if "trashp"
         // is on top of a stack deeper than one, so the root page is never popped.

@@ -49,7 +49,7 @@ public sealed partial class SettingsPage : Page
 			EasingMode = EasingMode.EaseOut
 		};
 		Storyboard sb = new Storyboard();
-		DoubleAnimation a1 = new DoubleAnimation
+		DoubleAnimation heightAnim = new DoubleAnimation
 		{
 			From = Math.Min(from, target),
 			To = (open ? target : 0.0),
@@ -57,20 +57,20 @@ public sealed partial class SettingsPage : Page
 			EasingFunction = ease,
 			EnableDependentAnimation = true
 		};
-		Storyboard.SetTarget(a1, PinBodyHost);
-		Storyboard.SetTargetProperty(a1, "Height");
-		sb.Children.Add(a1);
-		DoubleAnimation a2 = new DoubleAnimation
+		Storyboard.SetTarget(heightAnim, PinBodyHost);
+		Storyboard.SetTargetProperty(heightAnim, "Height");
+		sb.Children.Add(heightAnim);
+		DoubleAnimation chevronAnim = new DoubleAnimation
 		{
 			From = (open ? 90.0 : 270.0),
 			To = (open ? 270.0 : 90.0),
 			Duration = PinAnimDuration
 		};
-		a2.EasingFunction = ease;
-		a2.EnableDependentAnimation = true;
-		Storyboard.SetTarget(a2, PinChevronRotate);
-		Storyboard.SetTargetProperty(a2, "Angle");
-		sb.Children.Add(a2);
+		chevronAnim.EasingFunction = ease;
+		chevronAnim.EnableDependentAnimation = true;
+		Storyboard.SetTarget(chevronAnim, PinChevronRotate);
+		Storyboard.SetTargetProperty(chevronAnim, "Angle");
+		sb.Children.Add(chevronAnim);
 		sb.Completed += delegate
 		{
 			// Only the storyboard that is still current may settle the layout; a superseded one
@@ -179,9 +179,9 @@ public sealed partial class SettingsPage : Page
 			{
 				busy = true;
 				string pw = masterF.Value;
-				bool master = await Task.Run(() => AppState.VerifyMaster(pw));
+				bool masterOk = await Task.Run(() => AppState.VerifyMaster(pw));
 				busy = false;
-				if (master)
+				if (masterOk)
 				{
 					passed = true;
 					dlg.Hide();
@@ -217,7 +217,7 @@ public sealed partial class SettingsPage : Page
 		}
 		// Maps the list position to seconds: 0→30, 1→60, 2→120, 3→180, 4→300, and 5→0. Any other
 		// index, including -1 for no selection, maps to -1 and is not saved.
-		int idx = LockBox.SelectedIndex switch
+		int seconds = LockBox.SelectedIndex switch
 		{
 			0 => 30, 
 			1 => 60, 
@@ -227,11 +227,11 @@ public sealed partial class SettingsPage : Page
 			5 => 0, 
 			_ => -1, 
 		};
-		if (idx >= 0)
+		if (seconds >= 0)
 		{
 			SettingsStore.Update(delegate(Settings s)
 			{
-				s.LockTimeoutSec = idx;
+				s.LockTimeoutSec = seconds;
 			});
 		}
 	}
@@ -353,7 +353,6 @@ public sealed partial class SettingsPage : Page
 		bool busy = false;
 		dlg.PrimaryButtonClick += delegate(ContentDialog _, ContentDialogButtonClickEventArgs ev)
 		{
-			SecretField secretField = oldF;
 			if (busy)
 			{
 				ev.Cancel = true;
@@ -378,9 +377,9 @@ public sealed partial class SettingsPage : Page
 				ev.Cancel = true;
 				return;
 			}
-			if (secretField != null)
+			if (oldF != null)
 			{
-				string old = secretField.Value;
+				string old = oldF.Value;
 				Tick(async delegate
 				{
 					busy = true;
@@ -392,14 +391,14 @@ public sealed partial class SettingsPage : Page
 						err.Visibility = Visibility.Visible;
 						return;
 					}
-					bool nsame = false;
+					bool sameAsOld = false;
 					// The current account password is tested, so a new password equal to it is
 					// rejected.
 					if (AppState.VerifyMaster(newP))
 					{
-						nsame = true;
+						sameAsOld = true;
 					}
-					if (nsame)
+					if (sameAsOld)
 					{
 						err.Text = "新账户密码不能与原账户密码相同";
 						err.Visibility = Visibility.Visible;
@@ -537,13 +536,13 @@ public sealed partial class SettingsPage : Page
 			{
 				// The recovery code is read before the password check but only shown once the
 				// check passes.
-				string code2 = AppState.CurrentRecoveryCode() ?? "";
+				string recoveryCode = AppState.CurrentRecoveryCode() ?? "";
 				Tick(async delegate
 				{
 					busy = true;
-					bool master = AppState.VerifyMaster(masterF.Value);
+					bool masterOk = AppState.VerifyMaster(masterF.Value);
 					busy = false;
-					if (!master)
+					if (!masterOk)
 					{
 						err.Text = "账户密码不正确";
 						err.Visibility = Visibility.Visible;
@@ -553,7 +552,7 @@ public sealed partial class SettingsPage : Page
 						err.Visibility = Visibility.Collapsed;
 						stage1.Visibility = Visibility.Collapsed;
 						stage2.Visibility = Visibility.Visible;
-						code.Text = code2;
+						code.Text = recoveryCode;
 						dlg.PrimaryButtonText = "完成";
 						// A null close button text removes the cancel button once the code is
 						// visible.
@@ -583,21 +582,20 @@ public sealed partial class SettingsPage : Page
 		string msg = SyncManager.Message;
 		SyncNowStatus.Text = msg;
 		SyncNowStatus.Visibility = ((msg.Length == 0) ? Visibility.Collapsed : Visibility.Visible);
-		TextBlock syncNowStatus = SyncNowStatus;
-		string text;
+		string brushKey;
 		switch (SyncManager.Phase)
 		{
 		case SyncPhase.Ok:
-			text = "SuccessBrush";
+			brushKey = "SuccessBrush";
 			break;
 		case SyncPhase.Error:
-			text = "DangerBrush";
+			brushKey = "DangerBrush";
 			break;
 		default:
-			text = "SectionLabelBrush";
+			brushKey = "SectionLabelBrush";
 			break;
 		}
-		syncNowStatus.Foreground = ThemeRes.Solid(text);
+		SyncNowStatus.Foreground = ThemeRes.Solid(brushKey);
 	}
 
 	private void OnSyncNowClick(object sender, RoutedEventArgs e)
@@ -639,21 +637,20 @@ public sealed partial class SettingsPage : Page
 		string msg = SyncManager.Message;
 		DavSyncStatus.Text = msg;
 		DavSyncStatus.Visibility = ((msg.Length == 0) ? Visibility.Collapsed : Visibility.Visible);
-		TextBlock davSyncStatus = DavSyncStatus;
-		string text;
+		string brushKey;
 		switch (SyncManager.Phase)
 		{
 		case SyncPhase.Ok:
-			text = "SuccessBrush";
+			brushKey = "SuccessBrush";
 			break;
 		case SyncPhase.Error:
-			text = "DangerBrush";
+			brushKey = "DangerBrush";
 			break;
 		default:
-			text = "SectionLabelBrush";
+			brushKey = "SectionLabelBrush";
 			break;
 		}
-		davSyncStatus.Foreground = ThemeRes.Solid(text);
+		DavSyncStatus.Foreground = ThemeRes.Solid(brushKey);
 		DavLastSync.Text = ((s.LastSyncAt > 0) ? ("上次同步 " + Time.Ago(s.LastSyncAt)) : "");
 		DavLastSync.Visibility = ((s.LastSyncAt > 0) ? Visibility.Visible : Visibility.Collapsed);
 		DavSyncNote.Visibility = ((msg.Length == 0 && s.LastSyncAt <= 0) ? Visibility.Collapsed : Visibility.Visible);
@@ -703,13 +700,13 @@ public sealed partial class SettingsPage : Page
 		// This device is counted even when it is missing from the profile's device list: two
 		// records that exclude it give 3.
 		int n = devices.Count + (devices.All((UserDeviceRec d) => d.DeviceId != DeviceIdentity.DeviceId()) ? 1 : 0);
-		Visibility hide = (local ? Visibility.Collapsed : Visibility.Visible);
+		Visibility cloudVisibility = (local ? Visibility.Collapsed : Visibility.Visible);
 		string sub = (local || n <= 0) ? "" : (n + " 台设备");
-		AccountUsersRow.Visibility = hide;
+		AccountUsersRow.Visibility = cloudVisibility;
 		AccountUsersRow.Value = sub;
-		SecUsersRow.Visibility = hide;
+		SecUsersRow.Visibility = cloudVisibility;
 		SecUsersRow.Value = sub;
-		SecUsersLabel.Visibility = hide;
+		SecUsersLabel.Visibility = cloudVisibility;
 	}
 
 	private async Task SwitchAccountFlowAsync(bool excludeCurrent = false)
@@ -766,8 +763,8 @@ public sealed partial class SettingsPage : Page
 		}
 		else
 		{
-			bool scheme = MigUrl.Text.TrimStart().StartsWith("http://", StringComparison.OrdinalIgnoreCase);
-			MigInsecurePart.Visibility = (scheme ? Visibility.Visible : Visibility.Collapsed);
+			bool httpScheme = MigUrl.Text.TrimStart().StartsWith("http://", StringComparison.OrdinalIgnoreCase);
+			MigInsecurePart.Visibility = (httpScheme ? Visibility.Visible : Visibility.Collapsed);
 			MigTgInsecure.IsOn = SettingsStore.Current.AllowInsecureWebdav;
 			MigBtn.Content = (_migBusy ? (_migUploading ? "正在迁移…" : "正在检查…") : "开始迁移");
 			// Migration can start only when idle and when URL, user, WebDAV password and account

@@ -608,7 +608,7 @@ public sealed partial class SetupPage : Page, IStateAware, IPopInner
         string code = LoginCode.Text.Trim();
         // The TextBox caps the code at 8 characters but allows letters; here both the length and
         // the all-digit rule are enforced.
-        if (code.Length != 8 || !code.All(char.IsDigit))
+        if (code.Length != AccountCode.Len || !code.All(char.IsDigit))
         {
             LoginError.Text = "账户代码是 8 位数字";
             LoginError.Visibility = Visibility.Visible;
