@@ -47,17 +47,17 @@ internal static class Motion
     {
         double from = a.Value;
         int startMs = 0;
-        foreach (var (to, ms0, ease) in keys)
+        foreach (var (to, keyMs, ease) in keys)
         {
             // Key times are cumulative, so each segment lasts the gap to the previous key. Keys at
             // 100 and 300 ms give segments of 100 and 200 ms. Max(1, …) keeps a repeated or
             // earlier time from dividing by zero.
-            var ms = Math.Max(1, ms0 - startMs);
+            var ms = Math.Max(1, keyMs - startMs);
             double begin = from;
             // The next segment starts from this key's target, not from wherever the animation was
             // cut off.
             from = to;
-            startMs = ms0;
+            startMs = keyMs;
 
             Stopwatch sw = Stopwatch.StartNew();
             while (true)

@@ -81,11 +81,11 @@ public static class ThemeIcons
     static void Draw()
     {
         if (_host is null) return;
-        double ms = P.Value;
+        double progress = P.Value;
         // P.Value is progress from 0 to 1, and Edge wants milliseconds. For example, 0.35 becomes
         // frame 350 of a 1000 ms transition.
-        _host.Data = _playing && ms < 1 && _from != _to
-            ? Edge(_from, _to, ms * 1000)
+        _host.Data = _playing && progress < 1 && _from != _to
+            ? Edge(_from, _to, progress * 1000)
             : Static(_to);
     }
 
@@ -96,7 +96,7 @@ public static class ThemeIcons
     // ---------------------------------------------------------------- statics
     static Geometry Static(ThemeVis v)
     {
-        var b = new B();
+        var b = new ShapeBuilder();
         switch (v)
         {
             case ThemeVis.Light:
@@ -127,7 +127,7 @@ public static class ThemeIcons
     // One frame of the directed pair; ms runs from 0 to 1000.
     static Geometry Edge(ThemeVis from, ThemeVis to, double ms)
     {
-        var b = new B();
+        var b = new ShapeBuilder();
         switch (from, to)
         {
             case (ThemeVis.Light, ThemeVis.Dark):
@@ -190,12 +190,12 @@ public static class ThemeIcons
                     Rays(b, i, Ph(ms, 700 - i * 28.571, 200, EaseStd));
                 break;
             case (ThemeVis.LightA, ThemeVis.DarkA):
-                double s3 = Ph(ms, 500, 500, EaseInOut);
-                double s2 = Ph(ms, 0, 500, EaseOutCubic);
+                double slide = Ph(ms, 500, 500, EaseInOut);
+                double grow = Ph(ms, 0, 500, EaseOutCubic);
                 // This is the reverse of the sun-to-moon motion. The disk grows from 6.5 back to 9
                 // in the first half, and the notch slides in during the second.
-                double s1 = 1 - 0.2778 * (1 - s2);
-                Moon(b, 9 * s1, 16.5 + 9 * (1 - s3), 7.5 - 9 * (1 - s3), 5.4);
+                double scale = 1 - 0.2778 * (1 - grow);
+                Moon(b, 9 * scale, 16.5 + 9 * (1 - slide), 7.5 - 9 * (1 - slide), 5.4);
                 // The dark badge appears only once the crescent starts forming. Before that, the
                 // light badge is carved through Uncarve.
                 if (ms >= 500) { b.Add(AOut); b.Sub(AHole); }
@@ -226,19 +226,19 @@ public static class ThemeIcons
                 }
                 break;
             case (ThemeVis.Light, ThemeVis.DarkA):
-                double s3b = Ph(ms, 500, 500, EaseInOut);
-                double s2b = Ph(ms, 0, 500, EaseOutCubic);
-                double s1b = 1 - 0.2778 * (1 - s2b);
-                Moon(b, 9 * s1b, 16.5 + 9 * (1 - s3b), 7.5 - 9 * (1 - s3b), 5.4);
+                double slideB = Ph(ms, 500, 500, EaseInOut);
+                double growB = Ph(ms, 0, 500, EaseOutCubic);
+                double scaleB = 1 - 0.2778 * (1 - growB);
+                Moon(b, 9 * scaleB, 16.5 + 9 * (1 - slideB), 7.5 - 9 * (1 - slideB), 5.4);
                 if (ms >= 500) { b.Add(AOut); b.Sub(AHole); }
                 for (int i = 0; i < 8; i++)
                     Rays(b, i, 1 - Ph(ms, 100 + i * 28.571, 200, EaseRayIn));
                 break;
             case (ThemeVis.LightA, ThemeVis.Dark):
-                double s3c = Ph(ms, 500, 500, EaseInOut);
-                double s2c = Ph(ms, 0, 500, EaseOutCubic);
-                double s1c = 1 - 0.2778 * (1 - s2c);
-                Moon(b, 9 * s1c, 16.5 + 9 * (1 - s3c), 7.5 - 9 * (1 - s3c), 5.4);
+                double slideC = Ph(ms, 500, 500, EaseInOut);
+                double growC = Ph(ms, 0, 500, EaseOutCubic);
+                double scaleC = 1 - 0.2778 * (1 - growC);
+                Moon(b, 9 * scaleC, 16.5 + 9 * (1 - slideC), 7.5 - 9 * (1 - slideC), 5.4);
                 Uncarve(b, ms);
                 for (int i = 0; i < 8; i++)
                     Rays(b, i, 1 - Ph(ms, 100 + i * 28.571, 200, EaseRayIn));
@@ -258,31 +258,31 @@ public static class ThemeIcons
     }
 
     // ------------------------------------------------------------- compounds
-    static void Carve(B b, double ms)
+    static void Carve(ShapeBuilder b, double ms)
     {
         for (int i = 0; i < 3; i++)
-            Pen(b, Carve0[i], Ph(ms, CarveDelay[i], CarveDur[i], EaseOutCubic),
+            Pen(b, CarveStrokes[i], Ph(ms, CarveDelay[i], CarveDur[i], EaseOutCubic),
                 PenBlocks[i], light: true, tipShift: false, erase: true);
     }
 
     // Ease-in = inverse of the carve ease.
-    static void Uncarve(B b, double ms)
+    static void Uncarve(ShapeBuilder b, double ms)
     {
         for (int i = 0; i < 3; i++)
         {
             // p runs from 1 down to 0, so each carve stroke is withdrawn over its own window
             // within the first 500 ms.
             double p = 1 - Ph(ms, UncarveDelay[i], UncarveDur[i], EaseInCubic);
-            Pen(b, Carve0[i], p, PenBlocks[i], light: true, tipShift: false, erase: true);
+            Pen(b, CarveStrokes[i], p, PenBlocks[i], light: true, tipShift: false, erase: true);
         }
     }
 
-    static void Rays(B b, double s)
+    static void Rays(ShapeBuilder b, double s)
     {
         for (int i = 0; i < 8; i++) Rays(b, i, s);
     }
 
-    static void Rays(B b, int i, double s)
+    static void Rays(ShapeBuilder b, int i, double s)
     {
         // Near-zero scales are skipped so that degenerate capsules are never emitted.
         if (s <= 0.01) return;
@@ -295,7 +295,7 @@ public static class ThemeIcons
 
     /// <summary>Moon = disk centred at 12,12 minus a notch disk; a partial
     /// overlap is drawn as one crescent polygon.</summary>
-    static void Moon(B b, double diskR, double ncx, double ncy, double nr)
+    static void Moon(ShapeBuilder b, double diskR, double ncx, double ncy, double nr)
     {
         // Radii this small are treated as no shape at all.
         if (diskR <= 0.02 || nr <= 0.02) return;
@@ -379,7 +379,7 @@ public static class ThemeIcons
 
     /// <summary>The stroke drawn up to fraction p of its length, with round
     /// (capsule) or square (bar) ends.</summary>
-    static List<Point>? Tip(St s, double p)
+    static List<Point>? Tip(Stroke s, double p)
     {
         if (p <= 0) return null;
         var a = new Point(s.X1, s.Y1);
@@ -389,7 +389,7 @@ public static class ThemeIcons
 
     /// <summary>Pen = for each quad, the intersection of the quad with the
     /// tip; fill = erase ? subtract : add.</summary>
-    static void Pen(B b, St stroke, double p, int[] blocks, bool light, bool tipShift, bool erase)
+    static void Pen(ShapeBuilder b, Stroke stroke, double p, int[] blocks, bool light, bool tipShift, bool erase)
     {
         if (p <= 0) return;
         var tip = Tip(stroke, p);
@@ -550,23 +550,23 @@ public static class ThemeIcons
         Of(15.82, 9.0, 16.12, 8.1, 16.88, 8.1, 17.18, 9.0),
     ];
     /// <summary>
-    /// Each row lists the quads one pen stroke may fill, in the same order as the Write and Carve0
+    /// Each row lists the quads one pen stroke may fill, in the same order as the Write and CarveStrokes
     /// strokes.
     /// </summary>
     static readonly int[][] PenBlocks = [[0, 2, 3], [1, 4, 5], [6]];
     static readonly int[][] EraseBlocks = [[6], [1, 4, 5], [0, 2, 3]];
     // Strokes: start, end, width, round ends.
-    static readonly St[] Write =
+    static readonly Stroke[] Write =
         [new(16.6, 4.6, 14.6, 10.5, 1.6, true), new(16.4, 4.6, 18.4, 10.5, 1.6, true),
          new(15.82, 8.55, 17.18, 8.55, 1.6, false)];
     static readonly double[] WriteDelay = [0, 340, 680];
     static readonly double[] WriteDur = [300, 300, 320];
-    static readonly St[] Erase =
+    static readonly Stroke[] Erase =
         [new(12.68, 13.05, 11.32, 13.05, 1.5, false), new(13.9, 15.35, 12.25, 9.05, 2.4, true),
          new(10.1, 15.35, 11.75, 9.05, 2.4, true)];
     static readonly double[] EraseDelay = [0, 360, 700];
     static readonly double[] EraseDur = [320, 300, 300];
-    static readonly St[] Carve0 =
+    static readonly Stroke[] CarveStrokes =
         [new(11.75, 8.9, 10.1, 15.35, 2.4, true), new(12.25, 8.9, 13.9, 15.35, 2.4, true),
          new(11.0, 13.05, 13.0, 13.05, 1.5, false)];
     static readonly double[] CarveDelay = [500, 680, 860];
@@ -581,15 +581,15 @@ public static class ThemeIcons
     static readonly Func<double, double> EaseInCubic = Easing.Bezier(0.55, 0.055, 0.675, 0.19);
     static readonly Func<double, double> EaseRayIn = Easing.Bezier(0.8, 0, 0.6, 1);
 
-    readonly record struct St(double X1, double Y1, double X2, double Y2, double W, bool Round);
+    readonly record struct Stroke(double X1, double Y1, double X2, double Y2, double W, bool Round);
 
     /// <summary>Nonzero geometry group: added polygons are wound one way,
     /// subtracted ones the other.</summary>
-    sealed class B
+    sealed class ShapeBuilder
     {
         readonly GeometryGroup _g = new() { FillRule = FillRule.Nonzero };
 
-        public B() => _g.Children.Add(Frame());
+        public ShapeBuilder() => _g.Children.Add(Frame());
 
         public void Add(List<Point>? poly) => Push(poly, true);
         public void Sub(List<Point>? poly) => Push(poly, false);

@@ -273,7 +273,7 @@ public static class AccountDialogs
             reqsPanel!.Visibility = pw.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             Paint(reqLongIcon!, reqLongText!, pw.Length >= 8);
             Paint(reqMixIcon!, reqMixText!, PwCharClasses(pw) >= 3);
-            Paint(reqStrongIcon!, reqStrongText!, pw.Length > 0 && (int)PasswordStrength.Of(pw) >= 2);
+            Paint(reqStrongIcon!, reqStrongText!, pw.Length > 0 && PasswordStrength.Of(pw) >= Strength.GOOD);
             confirmRow!.Visibility = confirmBox!.Value.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
             bool match = confirmBox.Value == pw;
             Paint(confirmIcon!, confirmText!, match);
@@ -443,7 +443,7 @@ public static class AccountDialogs
             Err("");
 
             codeBox = FieldOf("8 位数字", "");
-            codeBox.MaxLength = 8;
+            codeBox.MaxLength = AccountCode.Len;
             loginMasterBox = SecretOf("");
 
             var p = new StackPanel { Spacing = 8 };
@@ -463,7 +463,7 @@ public static class AccountDialogs
             if (name.Length == 0) { Err("请填写账户名"); return; }
             if (masterPw.Length < 8) { Err("账户密码至少 8 位"); return; }
             if (PwCharClasses(masterPw) < 3) { Err("账户密码要混用大小写、数字、符号里的至少 3 类"); return; }
-            if ((int)PasswordStrength.Of(masterPw) < 2) { Err("账户密码强度不够：至少要达到「良好」"); return; }
+            if (PasswordStrength.Of(masterPw) < Strength.GOOD) { Err("账户密码强度不够：至少要达到「良好」"); return; }
             if (confirmBox!.Value != masterPw) { Err("两次输入的账户密码不一致"); return; }
 
             RalriNor.Core.State.AppState.WebdavCreds? creds = null;

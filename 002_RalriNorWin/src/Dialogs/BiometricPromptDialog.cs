@@ -74,12 +74,12 @@ public sealed class BiometricPromptDialog : ContentDialog
         IsPrimaryButtonEnabled = false;
         _hint.Style = St("Hint");
         _hint.Text = "正在等系统验证…";
-        var (hi, he) = await Hello.VerifyAsync("验证以开启 Windows Hello");
+        var (ok, error) = await Hello.VerifyAsync("验证以开启 Windows Hello");
         // Busy state is cleared before the result is checked, so the button works again after a
         // failure.
         _busy = false;
         IsPrimaryButtonEnabled = true;
-        if (hi)
+        if (ok)
         {
             SettingsStore.Update(s => s.BiometricEnabled = true);
             AppState.DismissBiometricPrompt();
@@ -88,7 +88,7 @@ public sealed class BiometricPromptDialog : ContentDialog
         }
         _hint.Style = St("ErrorText");
         // An empty error string from VerifyAsync falls back to the generic retry message.
-        _hint.Text = he.Length > 0 ? he : "没能完成验证，再试一次（也可以点「先不用」）";
+        _hint.Text = error.Length > 0 ? error : "没能完成验证，再试一次（也可以点「先不用」）";
     }
 
     private static Microsoft.UI.Xaml.Style St(string key)

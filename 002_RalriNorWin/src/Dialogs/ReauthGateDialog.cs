@@ -41,7 +41,7 @@ public sealed class ReauthGateDialog : ContentDialog
         _code = new TextBox
         {
             PlaceholderText = "8 位数字",
-            MaxLength = 8,
+            MaxLength = AccountCode.Len,
             Text = DataPaths.AccountCode ?? SettingsStore.Current.AccountCode,
         };
         _err = new TextBlock { Style = St("ErrorText"), Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap };
@@ -76,7 +76,7 @@ public sealed class ReauthGateDialog : ContentDialog
         CloseButtonClick += (_, e) => e.Cancel = true;
 
         // With a complete 8-digit code already filled, focus skips straight to the password.
-        Opened += (_, _) => { if (_code.Text.Length == 8) _master.Focus(FocusState.Programmatic); };
+        Opened += (_, _) => { if (_code.Text.Length == AccountCode.Len) _master.Focus(FocusState.Programmatic); };
     }
 
     private async void OnConfirm(ContentDialog sender, ContentDialogButtonClickEventArgs args)
@@ -87,7 +87,7 @@ public sealed class ReauthGateDialog : ContentDialog
         var master = _master.Value;
         // Only the length is checked here; the code is not checked for digits before the reauth
         // call.
-        if (code.Length != 8) { ShowErr("请输入 8 位账户代码"); return; }
+        if (code.Length != AccountCode.Len) { ShowErr("请输入 8 位账户代码"); return; }
         if (master.Length == 0) { ShowErr("请输入账户密码"); return; }
 
         _busy = true;

@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using RalriNor.Win.Platform;
-using WGrid = Microsoft.UI.Xaml.GridLength;
 
 namespace RalriNor.Win.Dialogs;
 
@@ -35,8 +34,8 @@ public sealed class RecoveryCodeDialog : ContentDialog
         p.Children.Add(new TextBlock { Text = desc, Style = St("Hint"),
                                        TextWrapping = TextWrapping.Wrap });
         Grid codeBox = new() { ColumnSpacing = 8 };
-        codeBox.ColumnDefinitions.Add(new ColumnDefinition { Width = new WGrid(1, GridUnitType.Star) });
-        codeBox.ColumnDefinitions.Add(new ColumnDefinition { Width = WGrid.Auto });
+        codeBox.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        codeBox.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         Border labelBorder = new()
         {
             Background = ThemeRes.Brush("ChipBackgroundBrush"),

@@ -25,22 +25,22 @@ internal static class TotpDialogs
         switch (method)
         {
             case TotpAddMethod.Screen:
-                var sw = App.Root;
+                var scanWindow = App.Root;
                 // With no main window there is nothing to capture, so this counts as a cancel
                 // without showing an error.
-                if (sw is null) return false;
-                var scanned = await Platform.ScreenQrScanner.ScanAsync(sw);
+                if (scanWindow is null) return false;
+                var scanned = await Platform.ScreenQrScanner.ScanAsync(scanWindow);
                 if (scanned is null) return false;
                 return await UseScannedAsync(root, platformId, scanned);
             case TotpAddMethod.Image:
-                var iw = App.Root;
-                if (iw is null) return false;
+                var pickWindow = App.Root;
+                if (pickWindow is null) return false;
                 // 选图期间保活，防止空闲锁库。
                 var keepAlive = new DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
                 keepAlive.Tick += (_, _) => AppState.NoteActivity();
                 keepAlive.Start();
                 byte[]? imgBytes;
-                try { imgBytes = await Platform.AvatarStore.PickAsync(iw); }
+                try { imgBytes = await Platform.AvatarStore.PickAsync(pickWindow); }
                 finally { keepAlive.Stop(); }
                 if (imgBytes is null) return false;
                 var text = DecodeImage(imgBytes);
@@ -269,13 +269,13 @@ internal static class TotpDialogs
                     Period = ValueOf(periodBox, 30),
                 };
             }
-            var t = titleBox.Text.Trim();
-            var a = accountBox.Text.Trim();
+            var title = titleBox.Text.Trim();
+            var account = accountBox.Text.Trim();
             // An empty name or account falls back to the parsed link's issuer or account. That
             // fallback only exists when the field held a link; plain Base32 has no such values.
-            if (t.Length == 0) t = parsed?.Issuer ?? "";
-            if (a.Length == 0) a = parsed?.Account ?? "";
-            if (t.Length == 0 && a.Length == 0)
+            if (title.Length == 0) title = parsed?.Issuer ?? "";
+            if (account.Length == 0) account = parsed?.Account ?? "";
+            if (title.Length == 0 && account.Length == 0)
             {
                 error.Text = "填一个名称或账号，方便在一列令牌里辨认";
                 error.Visibility = Visibility.Visible;
@@ -284,14 +284,14 @@ internal static class TotpDialogs
             }
             // The title is never empty once saved: with no name the account is used instead. For
             // example, an empty name and account "bob" saves a title of "bob".
-            string finalTitle = t.Length > 0 ? t : a;
+            string finalTitle = title.Length > 0 ? title : account;
 
             if (existing is null)
             {
                 AppState.AddItem(platformId, ItemKind.ENTRY, it =>
                 {
                     it.Title = finalTitle;
-                    it.Username = a;
+                    it.Username = account;
                     it.Totp = cfg;
                     return it;
                 });
@@ -301,7 +301,7 @@ internal static class TotpDialogs
                 AppState.UpdateItem(existing.Id, it =>
                 {
                     it.Title = finalTitle;
-                    it.Username = a;
+                    it.Username = account;
                     it.Totp = cfg;
                     return it;
                 });

@@ -49,7 +49,7 @@ public static class Hello
             bool ok = r == UserConsentVerifierAvailability.Available
                    || ((r == UserConsentVerifierAvailability.DeviceNotPresent
                         || r == UserConsentVerifierAvailability.NotConfiguredForUser)
-                       && await HelloPinSetAsync());
+                       && await KeyCredentialSupportedAsync());
 
             State = ok ? Availability.Available : Availability.Unavailable;
             // A success clears the message, so a stale reason never sits beside an available
@@ -72,7 +72,7 @@ public static class Hello
 
     /* Second opinion when the first check says no device or no set-up: whether the
        system supports key credentials at all. */
-    private static async Task<bool> HelloPinSetAsync()
+    private static async Task<bool> KeyCredentialSupportedAsync()
     {
         try
         {
